@@ -167,7 +167,7 @@ namespace ILP4200_DriverInstaller
                 if (foundnodes.Length > 0)
                 {
                     foundnodes[0].Text = string.Concat(foundnodes[0].Text,
-                                                       " " + Char.ConvertFromUtf32(9203));
+                                                       " " + gHourGlassUnicodeChar);
                 }
 
                 InstallationTreeView.EndUpdate();

@@ -167,10 +167,9 @@ namespace ILP4200_DriverInstaller
         private System.ComponentModel.IContainer components = null;
 
         /// <summary>
-        /// This starts as true, so the condition it guards holds from the moment the form is
-        /// constructed.
+        /// This starts as false, so the window moves only while the caption is held down.
         /// </summary>
-        private bool FormMoveActivated = true;
+        private bool FormMoveActivated = false;
         private Point FormLocation;
         private Point MouseStartLocation;
         private TreeNodeCollection g_ConnectionNodes;
@@ -229,31 +228,6 @@ namespace ILP4200_DriverInstaller
             InitializeComponent();
         }
 
-        /// <summary> 
-        /// Clean up any resources being used.
-        /// </summary>
-        protected override void Dispose(bool disposing)
-        {
-            // The flag is true only when Dispose() is called explicitly and false when the
-            // finalizer calls this. Other managed objects are touched only in the true case,
-            // because during finalization they may already be collected.
-            if (disposing)
-            {
-                // The field starts as null and keeps that value unless InitializeComponent creates
-                // the container, for example when the constructor throws before it gets that far.
-                if (components != null)
-                {
-                    components.Dispose();
-                }
-
-                // This runs only on explicit disposal, never from the finalizer path, and always
-                // after the component container has been released.
-                UI_ReleasePrinterInfoDataListMemory();
-            }
-            // This stays outside the if so that the base Form releases its window handle and child
-            // controls on both the disposing path and the finalizer path.
-            base.Dispose(disposing);
-        }
         #endregion
 
         
