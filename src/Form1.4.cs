@@ -62,10 +62,9 @@ namespace ILP4200_DriverInstaller
             MenuTabControl.SelectedTab = WelcomeTabPage;
             UI_MenuTabControl_Handler();
 
-            string[] args = Environment.GetCommandLineArgs();
-            if (args.Length > 1)
+            if (Program.Arguments.Length > 0)
             {
-                if (SilentDriver_ReadOptions(args) != 0)
+                if (SilentDriver_ReadOptions(Program.Arguments) != 0)
                 {
                     SilentDriver_Install();
                 }
@@ -79,12 +78,12 @@ namespace ILP4200_DriverInstaller
 
         /*
          * Description: Read the silent install options: -i <model> [-p <port> -a <IP>] [-c <file>] [-x]
-         * Parameter: command line (program name first)
+         * Parameter: command line options
          * Return: 1: valid, 0: invalid
          */
         private int SilentDriver_ReadOptions(string[] param_Args)
         {
-            for (int index = 1; index < param_Args.Length; index++)
+            for (int index = 0; index < param_Args.Length; index++)
             {
                 string option = param_Args[index];
                 if (option == "-x")

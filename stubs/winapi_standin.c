@@ -1,16 +1,13 @@
 /*
- * winapi_standin.c - a plain stand-in of the Win32 spooler (winspool.drv), driver-store (newdev.dll)
- * and device-setup (setupapi.dll) functions this installer calls, for machines without Windows.
- * It keeps its state as text files (UTF-8, tab-separated, one record a line) in the folder
- * $WINAPI_STANDIN_DIR (default ./standin), made on first use:
+ * winapi_standin.c - plain stand-in of the Win32 spooler (winspool.drv), driver store (newdev.dll)
+ * and device setup (setupapi.dll) functions the installer calls, for machines without Windows.
+ * State: UTF-8 text files, one tab-separated record a line, in $WINAPI_STANDIN_DIR (./standin):
  *   drivers   name, inf path, date MM/DD/YYYY, version a.b.c.d, hardware id
  *   printers  name, driver, port
  *   ports     name, host address, port number
- *   devices   one hardware ID a line: a plugged-in device (e.g. USB\VID_2E6A&PID_4200)
- *   store/    INF copies staged by DiInstallDriverW
- * Strings cross the API as UTF-16, as on Windows. A failing call sets errno to the Win32 error
- * code; Mono hands errno to Marshal.GetLastWin32Error() for SetLastError = true imports.
- * Built into stubs/lib/libwinspool.drv.so; libsetupapi.so and libnewdev.so link to it.
+ *   devices   hardware IDs of plugged-in devices (e.g. USB\VID_2E6A&PID_4200)
+ *   store/    INFs staged by DiInstallDriverW
+ * Strings are UTF-16. Errors go to errno, which Mono hands to Marshal.GetLastWin32Error().
  */
 #include <errno.h>
 #include <stdint.h>
@@ -30,39 +27,29 @@ typedef void *HANDLE;
 #define TRUE 1
 #define FALSE 0
 #define INVALID_HANDLE_VALUE ((HANDLE)(intptr_t)-1)
-#define HRESULT_FROM_WIN32(e) ((HRESULT)(0x80070000u | (e)))
-#define SPDRP_HARDWAREID 1
-#define REG_MULTI_SZ 7
 enum {
-    ERROR_FILE_NOT_FOUND = 2, ERROR_PATH_NOT_FOUND = 3, ERROR_ACCESS_DENIED = 5, ERROR_INVALID_HANDLE = 6,
-    ERROR_INVALID_DATA = 13, ERROR_NOT_SUPPORTED = 50, ERROR_INVALID_PARAMETER = 87,
-    ERROR_INSUFFICIENT_BUFFER = 122, ERROR_INVALID_LEVEL = 124, ERROR_ALREADY_EXISTS = 183,
-    ERROR_NO_MORE_ITEMS = 259, ERROR_INVALID_USER_BUFFER = 1784, ERROR_UNKNOWN_PORT = 1796,
+    ERROR_FILE_NOT_FOUND = 2, ERROR_ACCESS_DENIED = 5, ERROR_INVALID_HANDLE = 6,
+    ERROR_INVALID_DATA = 13, ERROR_INVALID_PARAMETER = 87, ERROR_INSUFFICIENT_BUFFER = 122,
+    ERROR_ALREADY_EXISTS = 183, ERROR_NO_MORE_ITEMS = 259, ERROR_UNKNOWN_PORT = 1796,
     ERROR_UNKNOWN_PRINTER_DRIVER = 1797, ERROR_INVALID_PRINTER_NAME = 1801,
     ERROR_PRINTER_ALREADY_EXISTS = 1802, ERROR_PRINTER_DRIVER_IN_USE = 3001
 };
-/* sets the Win32 error last, so that nothing clobbers it, and returns */
 #define FAIL(err, ret) do { errno = (err); return (ret); } while (0)
 
-typedef struct { DWORD dwLowDateTime, dwHighDateTime; } FILETIME;
-typedef struct { DWORD Data1; uint16_t Data2, Data3; BYTE Data4[8]; } GUID;
+/* the fields used here; the rest keeps Module1's layout */
 typedef struct {
     DWORD cVersion;
-    WCHAR *pName, *pEnvironment, *pDriverPath, *pDataFile, *pConfigFile, *pHelpFile, *pDependentFiles,
-          *pMonitorName, *pDefaultDataType, *pszzPreviousNames;
-    FILETIME ftDriverDate;
+    WCHAR *pName, *unused[9];
+    DWORD ftDriverDate[2];                               /* FILETIME: low, high */
     uint64_t dwlDriverVersion;
     WCHAR *pszMfgName, *pszOEMUrl, *pszHardwareID, *pszProvider;
 } DRIVER_INFO_6W;
 typedef struct {
-    WCHAR *pServerName, *pPrinterName, *pShareName, *pPortName, *pDriverName, *pComment, *pLocation;
-    void *pDevMode;
-    WCHAR *pSepFile, *pPrintProcessor, *pDatatype, *pParameters;
-    void *pSecurityDescriptor;
-    DWORD Attributes, Priority, DefaultPriority, StartTime, UntilTime, Status, cJobs, AveragePPM;
+    WCHAR *pServerName, *pPrinterName, *pShareName, *pPortName, *pDriverName;
+    void *unused[8];
+    DWORD dw[8];
 } PRINTER_INFO_2W;
 typedef struct { WCHAR *pName; } PORT_INFO_1W;
-typedef struct { WCHAR *pDatatype; void *pDevMode; DWORD DesiredAccess; } PRINTER_DEFAULTSW;
 typedef struct {
     WCHAR sztPortName[64];
     DWORD dwVersion, dwProtocol, cbSize, dwReserved;
@@ -72,7 +59,7 @@ typedef struct {
     BYTE Reserved[540];
     DWORD dwPortNumber, dwSNMPEnabled, dwSNMPDevIndex;
 } PORT_DATA_1;
-typedef struct { DWORD cbSize; GUID ClassGuid; DWORD DevInst; uintptr_t Reserved; } SP_DEVINFO_DATA;
+typedef struct { DWORD cbSize, ClassGuid[4], DevInst; uintptr_t Reserved; } SP_DEVINFO_DATA;
 _Static_assert(sizeof(DRIVER_INFO_6W) == 136 && sizeof(PRINTER_INFO_2W) == 136 &&
                sizeof(PORT_DATA_1) == 964 && sizeof(SP_DEVINFO_DATA) == 32, "Module1's layouts");
 
@@ -80,7 +67,7 @@ _Static_assert(sizeof(DRIVER_INFO_6W) == 136 && sizeof(PRINTER_INFO_2W) == 136 &
 
 static void *xalloc(size_t n)
 {
-    void *p = calloc(1, n ? n : 1);
+    void *p = calloc(1, n + 1);
     if (!p) abort();
     return p;
 }
@@ -111,11 +98,13 @@ static size_t u16(const char *s, WCHAR *out)
     size_t n = 0;
     while (*p) {
         uint32_t c = *p++;
-        int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
+        int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0;
         if (more) c &= 0x3F >> more;
         while (more-- && (*p & 0xC0) == 0x80) c = c << 6 | (*p++ & 63);
-        if (c >= 0x10000 && out) out[n++] = 0xD800 + ((c - 0x10000) >> 10), c = 0xDC00 + (c & 0x3FF);
-        else if (c >= 0x10000) n++;
+        if (c >= 0x10000) {                              /* surrogate pair */
+            if (out) out[n] = 0xD800 + ((c - 0x10000) >> 10);
+            n++, c = 0xDC00 + (c & 0x3FF);
+        }
         if (out) out[n] = c;
         n++;
     }
@@ -146,8 +135,8 @@ static char *path(char out[4096], const char *name)
     return out;
 }
 
-/* makes the state folder, store/ and the state files where missing; 0 or a Win32 error */
-static DWORD init(void)
+/* makes the state folder, store/ and the state files where missing */
+static void init(void)
 {
     static const char *files[] = { "drivers", "printers", "ports", "devices" };
     char p[4096];
@@ -156,10 +145,8 @@ static DWORD init(void)
         if (*c == '/') *c = 0, mkdir(p, 0777), *c = '/';
     for (int i = 0; i < 4; i++) {
         FILE *f = fopen(path(p, files[i]), "a");
-        if (!f) return ERROR_PATH_NOT_FOUND;
-        fclose(f);
+        if (f) fclose(f);
     }
-    return 0;
 }
 
 /* a regular file's whole content, NUL-terminated; NULL if there is none */
@@ -169,17 +156,17 @@ static char *slurp(const char *file, size_t *len)
     FILE *f;
     if (stat(file, &st) || !S_ISREG(st.st_mode) || !(f = fopen(file, "rb"))) return NULL;
     char *s = xalloc(st.st_size + 1);
-    size_t got = fread(s, 1, st.st_size, f);
+    *len = fread(s, 1, st.st_size, f);
     fclose(f);
-    if (len) *len = got;
     return s;
 }
 
 static void load(const char *name, Table *t)
 {
     char p[4096];
+    size_t len;
     init();
-    if (!(t->text = slurp(path(p, name), NULL))) t->text = xalloc(1);
+    if (!(t->text = slurp(path(p, name), &len))) t->text = xalloc(1);
     int cap = 2;
     for (char *c = t->text; *c; c++) cap += *c == '\n';
     t->r = xalloc(cap * sizeof(Rec));
@@ -202,7 +189,7 @@ static DWORD save(const char *name, const Table *t, int nf)
     return fclose(f) ? ERROR_ACCESS_DENIED : 0;
 }
 
-static void drop(Table *t) { free(t->r); free(t->text); t->r = NULL; t->text = NULL; t->n = 0; }
+static void drop(Table *t) { free(t->r); free(t->text); }
 
 /* first record whose field col is key (case-insensitive, as Windows names), or -1 */
 static int find(const Table *t, int col, const char *key)
@@ -221,33 +208,34 @@ static int known(const char *file, const char *name)
     return i >= 0;
 }
 
-/* ---- handles: malloc'd, tagged with their kind ---- */
+/* removes the record named name from a state file; 0 or the error missing */
+static DWORD remove_record(const char *file, int nf, const char *name, DWORD missing)
+{
+    Table t;
+    load(file, &t);
+    int i = find(&t, 0, name);
+    if (i >= 0) t.r[i].f[0] = NULL, missing = save(file, &t, nf);
+    drop(&t);
+    return missing;
+}
 
-enum { H_PRINTER = 0x54525250, H_XCV = 0x20564358, H_DEVS = 0x53564544 };
-typedef struct { DWORD kind; char *name; Table devs; } Handle;
+/* ---- handles: a printer's name, the XCV monitor's or a device list ---- */
 
-static HANDLE new_handle(DWORD kind, const char *name)
+typedef struct { char *name; Table devs; } Handle;
+
+static Handle *new_handle(const char *name)
 {
     Handle *h = xalloc(sizeof *h);
-    h->kind = kind;
     h->name = strdup(name);
     return h;
 }
 
-static Handle *handle(HANDLE p, DWORD kind)
-{
-    Handle *h = p;
-    return h && p != INVALID_HANDLE_VALUE && h->kind == kind ? h : NULL;
-}
-
-static void free_handle(Handle *h) { h->kind = 0; free(h->name); drop(&h->devs); free(h); }
-
 /* ---- INF reading (the C# side reads the same lines) ---- */
 
-typedef struct { char *buf, *cls, *date, *ver, *hwid; int signature; } Inf;
+typedef struct { char *buf, *cls, *date, *ver, *hwid; } Inf;
 
-/* Key=Value lines, ';' comments. [Version] gives Signature, Class and DriverVer=date,version;
- * the model line "<model>" = InstallSection, HardwareID gives the hardware ID. */
+/* Key=Value lines, ';' comments. [Version] gives Class and DriverVer=date,version; the model line
+ * "<model>" = InstallSection, HardwareID gives the hardware ID. */
 static void parse_inf(const char *text, const char *model, Inf *o)
 {
     char section[128] = "";
@@ -269,10 +257,9 @@ static void parse_inf(const char *text, const char *model, Inf *o)
         *eq = 0;
         char *key = trim(line, " \t"), *val = trim(eq + 1, " \t");
         if (!strcasecmp(section, "Version")) {
-            if (!strcasecmp(key, "Signature")) o->signature = 1;
-            else if (!strcasecmp(key, "Class")) o->cls = val;
+            if (!strcasecmp(key, "Class")) o->cls = val;
             else if (!strcasecmp(key, "DriverVer")) o->date = trim(strsep(&val, ","), " \t"), o->ver = val;
-        } else if (close && model && !o->hwid) {
+        } else if (close && !o->hwid) {
             *close = 0;
             if (!strcasecmp(line + 1, model) && strsep(&val, ",") && val) o->hwid = trim(strsep(&val, ","), " \t");
         }
@@ -324,12 +311,12 @@ static BOOL enum_state(const char *file, size_t sz, void (*fill)(const Rec *, vo
     load(file, &t);
     Out o = { NULL, t.n * sz };
     for (int i = 0; i < t.n; i++) fill(&t.r[i], scratch, &o);
-    if (needed) *needed = o.need;
-    if (returned) *returned = 0;
+    *needed = o.need;
+    *returned = 0;
     if (o.need > cb || (!buf && o.need)) { drop(&t); FAIL(ERROR_INSUFFICIENT_BUFFER, FALSE); }
     o.sp = buf + t.n * sz;
     for (int i = 0; i < t.n; i++) memset(buf + i * sz, 0, sz), fill(&t.r[i], buf + i * sz, &o);
-    if (returned) *returned = t.n;
+    *returned = t.n;
     drop(&t);
     return TRUE;
 }
@@ -341,10 +328,8 @@ static void fill_driver(const Rec *r, void *item, Out *o)
     sscanf(r->f[3], "%lu.%lu.%lu.%lu", &a, &b, &c, &v);
     d->cVersion = 3;
     d->pName = put(o, r->f[0]);
-    d->pEnvironment = put(o, "Windows x64");
     d->pszHardwareID = put(o, r->f[4]);
-    d->pszMfgName = put(o, "Zendanex");
-    d->ftDriverDate = (FILETIME){ (DWORD)ft, (DWORD)(ft >> 32) };
+    d->ftDriverDate[0] = (DWORD)ft, d->ftDriverDate[1] = ft >> 32;
     d->dwlDriverVersion = (a & 0xFFFF) << 48 | (b & 0xFFFF) << 32 | (c & 0xFFFF) << 16 | (v & 0xFFFF);
 }
 
@@ -358,114 +343,76 @@ static void fill_printer(const Rec *r, void *item, Out *o)
 
 static void fill_port(const Rec *r, void *item, Out *o) { ((PORT_INFO_1W *)item)->pName = put(o, r->f[0]); }
 
+/* levels 6, 2 and 1: the only ones there are here */
+#define ENUM(file, type, fill) enum_state(file, sizeof(type), fill, buf, cb, needed, returned)
 BOOL EnumPrinterDriversW(WCHAR *server, WCHAR *env, DWORD level, BYTE *buf, DWORD cb, DWORD *needed, DWORD *returned)
-{
-    if (level != 6) FAIL(ERROR_INVALID_LEVEL, FALSE);
-    return enum_state("drivers", sizeof(DRIVER_INFO_6W), fill_driver, buf, cb, needed, returned);
-}
-
+{ return ENUM("drivers", DRIVER_INFO_6W, fill_driver); }
 BOOL EnumPrintersW(DWORD flags, WCHAR *name, DWORD level, BYTE *buf, DWORD cb, DWORD *needed, DWORD *returned)
-{
-    if (level != 2) FAIL(ERROR_INVALID_LEVEL, FALSE);
-    return enum_state("printers", sizeof(PRINTER_INFO_2W), fill_printer, buf, cb, needed, returned);
-}
-
+{ return ENUM("printers", PRINTER_INFO_2W, fill_printer); }
 BOOL EnumPortsW(WCHAR *server, DWORD level, BYTE *buf, DWORD cb, DWORD *needed, DWORD *returned)
-{
-    if (level != 1) FAIL(ERROR_INVALID_LEVEL, FALSE);
-    return enum_state("ports", sizeof(PORT_INFO_1W), fill_port, buf, cb, needed, returned);
-}
+{ return ENUM("ports", PORT_INFO_1W, fill_port); }
 
-BOOL OpenPrinterW(WCHAR *printer, HANDLE *ph, PRINTER_DEFAULTSW *defaults)
+/* the Standard TCP/IP port monitor (XCV) or an existing printer */
+BOOL OpenPrinterW(WCHAR *printer, HANDLE *ph, void *defaults)
 {
-    if (!ph) FAIL(ERROR_INVALID_PARAMETER, FALSE);
     char *name = u8(printer);
-    DWORD kind = !strcasecmp(name, ",XcvMonitor Standard TCP/IP Port") ? H_XCV
-               : valid(name) && known("printers", name) ? H_PRINTER : 0;
-    *ph = kind ? new_handle(kind, name) : NULL;
+    int ok = !strcasecmp(name, ",XcvMonitor Standard TCP/IP Port") || (valid(name) && known("printers", name));
+    *ph = ok ? new_handle(name) : NULL;
     free(name);
-    if (!kind) FAIL(ERROR_INVALID_PRINTER_NAME, FALSE);
+    if (!ok) FAIL(ERROR_INVALID_PRINTER_NAME, FALSE);
     return TRUE;
 }
 
 BOOL ClosePrinter(HANDLE hp)
 {
-    Handle *h = handle(hp, H_PRINTER);
-    if (!h && !(h = handle(hp, H_XCV))) FAIL(ERROR_INVALID_HANDLE, FALSE);
-    free_handle(h);
+    Handle *h = hp;
+    if (!h || hp == INVALID_HANDLE_VALUE) FAIL(ERROR_INVALID_HANDLE, FALSE);
+    free(h->name), drop(&h->devs), free(h);
     return TRUE;
 }
 
-/* driver and port must be installed; an empty one is checked only when required */
-static DWORD check_driver_port(const char *driver, const char *port, int required)
+/* AddPrinterW (h NULL) and the SetPrinterW rename: a valid name no other printer has; a new
+ * printer needs an installed driver and an existing port */
+static Handle *put_printer(Handle *h, PRINTER_INFO_2W *pi)
 {
-    if ((*driver || required) && !known("drivers", driver)) return ERROR_UNKNOWN_PRINTER_DRIVER;
-    if ((*port || required) && !known("ports", port)) return ERROR_UNKNOWN_PORT;
-    return 0;
-}
-
-/* AddPrinterW (h NULL) and SetPrinterW: a valid name no other printer has, an installed driver
- * and an existing port (SetPrinterW takes a driver or port only when given) */
-static HANDLE put_printer(Handle *h, DWORD level, PRINTER_INFO_2W *pi)
-{
-    if (level != 2) FAIL(ERROR_INVALID_LEVEL, NULL);
-    if (!pi) FAIL(ERROR_INVALID_PARAMETER, NULL);
     char *name = u8(pi->pPrinterName), *drv = u8(pi->pDriverName), *port = u8(pi->pPortName);
     Table t;
     load("printers", &t);
     int i = h ? find(&t, 0, h->name) : t.n, j = find(&t, 0, name);
     DWORD e = i < 0 || !valid(name) ? ERROR_INVALID_PRINTER_NAME
-            : j >= 0 && j != i ? ERROR_PRINTER_ALREADY_EXISTS : check_driver_port(drv, port, !h);
+            : j >= 0 && j != i ? ERROR_PRINTER_ALREADY_EXISTS
+            : h ? 0
+            : !known("drivers", drv) ? ERROR_UNKNOWN_PRINTER_DRIVER
+            : !known("ports", port) ? ERROR_UNKNOWN_PORT : 0;
     if (!e) {
         if (!h) t.r[t.n++] = (Rec){ { name, drv, port } };        /* i is this new record */
         t.r[i].f[0] = name;
-        if (*drv) t.r[i].f[1] = drv;
-        if (*port) t.r[i].f[2] = port;
         e = save("printers", &t, 3);
     }
     if (!e && h) free(h->name), h->name = strdup(name);
-    else if (!e) h = new_handle(H_PRINTER, name);
+    else if (!e) h = new_handle(name);
     drop(&t), free(name), free(drv), free(port);
     if (e) FAIL(e, NULL);
     return h;
 }
 
-HANDLE AddPrinterW(WCHAR *server, DWORD level, PRINTER_INFO_2W *pi) { return put_printer(NULL, level, pi); }
+HANDLE AddPrinterW(WCHAR *server, DWORD level, PRINTER_INFO_2W *pi) { return put_printer(NULL, pi); }
 
-/* renames the handle's printer (same name: nothing to do) */
+/* level 2: renames the handle's printer (same name: nothing to do) */
 BOOL SetPrinterW(HANDLE hp, DWORD level, PRINTER_INFO_2W *pi, DWORD command)
 {
-    Handle *h = handle(hp, H_PRINTER);
-    if (!h) FAIL(ERROR_INVALID_HANDLE, FALSE);
-    return put_printer(h, level, pi) != NULL;
-}
-
-/* removes the record named name from a state file; 0 or the error missing */
-static DWORD remove_record(const char *file, int nf, const char *name, DWORD missing)
-{
-    Table t;
-    load(file, &t);
-    int i = find(&t, 0, name);
-    DWORD e = missing;
-    if (i >= 0) t.r[i].f[0] = NULL, e = save(file, &t, nf);
-    drop(&t);
-    return e;
+    return put_printer(hp, pi) != NULL;
 }
 
 BOOL DeletePrinter(HANDLE hp)
 {
-    Handle *h = handle(hp, H_PRINTER);
-    DWORD e = h ? remove_record("printers", 3, h->name, ERROR_INVALID_PRINTER_NAME) : ERROR_INVALID_HANDLE;
+    DWORD e = remove_record("printers", 3, ((Handle *)hp)->name, ERROR_INVALID_PRINTER_NAME);
     if (e) FAIL(e, FALSE);
     return TRUE;
 }
 
 /* there is no property sheet to show */
-BOOL PrinterProperties(HANDLE hwnd, HANDLE hp)
-{
-    if (!handle(hp, H_PRINTER)) FAIL(ERROR_INVALID_HANDLE, FALSE);
-    return TRUE;
-}
+BOOL PrinterProperties(HANDLE hwnd, HANDLE hp) { return TRUE; }
 
 BOOL DeletePrinterDriverExW(WCHAR *server, WCHAR *env, WCHAR *driver, DWORD flags, DWORD version)
 {
@@ -479,24 +426,19 @@ BOOL DeletePrinterDriverExW(WCHAR *server, WCHAR *env, WCHAR *driver, DWORD flag
     return TRUE;
 }
 
-/* the Standard TCP/IP port monitor, "AddPort" only; as on Windows the result is in *status */
+/* the Standard TCP/IP port monitor's "AddPort" (the only data name done); as on Windows the
+ * result is in *status */
 BOOL XcvDataW(HANDLE hx, WCHAR *data_name, PORT_DATA_1 *in, DWORD cb_in, BYTE *out, DWORD cb_out,
               DWORD *needed, DWORD *status)
 {
-    if (!handle(hx, H_XCV)) FAIL(ERROR_INVALID_HANDLE, FALSE);
-    if (!status) FAIL(ERROR_INVALID_PARAMETER, FALSE);
-    if (needed) *needed = 0;
-    char *what = u8(data_name);
-    *status = strcmp(what, "AddPort") ? ERROR_NOT_SUPPORTED : !in || cb_in < sizeof *in ? ERROR_INVALID_PARAMETER : 0;
-    free(what);
-    if (*status) return TRUE;
     char *name = u8n(in->sztPortName, 64), *host = u8n(in->sztHostAddress, 49), num[16];
-    snprintf(num, sizeof num, "%u", in->dwPortNumber);
     Table t;
+    snprintf(num, sizeof num, "%u", in->dwPortNumber);
     load("ports", &t);
-    if (!valid(name) || strpbrk(host, "\t\r\n")) *status = ERROR_INVALID_PARAMETER;
-    else if (find(&t, 0, name) >= 0) *status = ERROR_ALREADY_EXISTS;
-    else t.r[t.n++] = (Rec){ { name, host, num } }, *status = save("ports", &t, 3);
+    *needed = 0;
+    *status = !valid(name) || strpbrk(host, "\t\r\n") ? ERROR_INVALID_PARAMETER
+            : find(&t, 0, name) >= 0 ? ERROR_ALREADY_EXISTS : 0;
+    if (!*status) t.r[t.n++] = (Rec){ { name, host, num } }, *status = save("ports", &t, 3);
     drop(&t), free(name), free(host);
     return TRUE;
 }
@@ -507,10 +449,11 @@ BOOL XcvDataW(HANDLE hx, WCHAR *data_name, PORT_DATA_1 *in, DWORD cb_in, BYTE *o
 HRESULT InstallPrinterDriverFromPackageW(WCHAR *server, WCHAR *inf_path, WCHAR *driver, WCHAR *env, DWORD flags)
 {
     char *inf = u8(inf_path), *drv = u8(driver), *text = NULL, staged[4096];
+    size_t len;
     Inf info = { 0 };
     DWORD e = 0;
-    if (!*inf || !valid(drv)) e = ERROR_INVALID_PARAMETER;
-    else if (!(text = slurp(inf, NULL)) || access(store_path(staged, inf), R_OK)) e = ERROR_FILE_NOT_FOUND;
+    if (!valid(drv)) e = ERROR_INVALID_PARAMETER;
+    else if (!(text = slurp(inf, &len)) || access(store_path(staged, inf), R_OK)) e = ERROR_FILE_NOT_FOUND;
     else {
         parse_inf(text, drv, &info);
         e = !info.cls || strcasecmp(info.cls, "Printer") || !info.hwid || !valid(info.hwid) ? ERROR_UNKNOWN_PRINTER_DRIVER
@@ -526,7 +469,7 @@ HRESULT InstallPrinterDriverFromPackageW(WCHAR *server, WCHAR *inf_path, WCHAR *
     }
     free(info.buf), free(text), free(inf), free(drv);
     errno = e;
-    return e ? HRESULT_FROM_WIN32(e) : 0;
+    return e ? (HRESULT)(0x80070000u | e) : 0;        /* HRESULT_FROM_WIN32 */
 }
 
 /* ---- newdev.dll ---- */
@@ -534,33 +477,30 @@ HRESULT InstallPrinterDriverFromPackageW(WCHAR *server, WCHAR *inf_path, WCHAR *
 /* stages the INF in the driver store (store/) */
 BOOL DiInstallDriverW(HANDLE hwnd, WCHAR *inf_path, DWORD flags, BOOL *need_reboot)
 {
-    char *inf = u8(inf_path), *text = NULL, dst[4096];
-    size_t len = 0;
-    Inf info = { 0 };
-    DWORD e = init();
-    if (!e && !(text = slurp(inf, &len))) e = *inf ? ERROR_FILE_NOT_FOUND : ERROR_INVALID_PARAMETER;
-    if (!e) parse_inf(text, NULL, &info), e = info.signature ? 0 : ERROR_INVALID_DATA;
-    if (!e) {
+    char *inf = u8(inf_path), *text, dst[4096];
+    size_t len;
+    DWORD e = 0;
+    init();
+    if (!(text = slurp(inf, &len))) e = ERROR_FILE_NOT_FOUND;
+    else {
         FILE *f = fopen(store_path(dst, inf), "wb");
         if (!f || fwrite(text, 1, len, f) != len) e = ERROR_ACCESS_DENIED;
         if (f && fclose(f)) e = ERROR_ACCESS_DENIED;
     }
-    free(info.buf), free(text), free(inf);
+    free(text), free(inf);
     if (e) FAIL(e, FALSE);
-    if (need_reboot) *need_reboot = FALSE;
+    *need_reboot = FALSE;
     return TRUE;
 }
 
 /* ---- setupapi.dll ---- */
 
 /* the plugged-in devices (devices file); with an enumerator ("USB") only its IDs (USB\...) */
-HANDLE SetupDiGetClassDevsW(const GUID *class_guid, WCHAR *enumerator, HANDLE hwnd, DWORD flags)
+HANDLE SetupDiGetClassDevsW(const void *class_guid, WCHAR *enumerator, HANDLE hwnd, DWORD flags)
 {
-    DWORD e = init();
-    if (e) FAIL(e, INVALID_HANDLE_VALUE);
     char *en = u8(enumerator);
     size_t k = strlen(en);
-    Handle *h = new_handle(H_DEVS, en);
+    Handle *h = new_handle(en);
     load("devices", &h->devs);
     int n = 0;
     for (int i = 0; i < h->devs.n; i++) {
@@ -574,38 +514,26 @@ HANDLE SetupDiGetClassDevsW(const GUID *class_guid, WCHAR *enumerator, HANDLE hw
 
 BOOL SetupDiEnumDeviceInfo(HANDLE set, DWORD index, SP_DEVINFO_DATA *d)
 {
-    Handle *h = handle(set, H_DEVS);
-    if (!h) FAIL(ERROR_INVALID_HANDLE, FALSE);
-    if (!d || d->cbSize != sizeof *d) FAIL(ERROR_INVALID_USER_BUFFER, FALSE);
-    if (index >= (DWORD)h->devs.n) FAIL(ERROR_NO_MORE_ITEMS, FALSE);
+    if (index >= (DWORD)((Handle *)set)->devs.n) FAIL(ERROR_NO_MORE_ITEMS, FALSE);
     *d = (SP_DEVINFO_DATA){ sizeof *d, { 0 }, index + 1, 0 };
     return TRUE;
 }
 
+/* SPDRP_HARDWAREID (1) as REG_MULTI_SZ (7): the ID, then "" */
 BOOL SetupDiGetDeviceRegistryPropertyW(HANDLE set, SP_DEVINFO_DATA *d, DWORD property, DWORD *type,
                                        BYTE *buf, DWORD size, DWORD *required)
 {
-    Handle *h = handle(set, H_DEVS);
-    if (!h) FAIL(ERROR_INVALID_HANDLE, FALSE);
-    if (!d || d->cbSize != sizeof *d) FAIL(ERROR_INVALID_USER_BUFFER, FALSE);
+    Handle *h = set;
     if (d->DevInst < 1 || d->DevInst > (DWORD)h->devs.n) FAIL(ERROR_INVALID_PARAMETER, FALSE);
-    if (property != SPDRP_HARDWAREID) FAIL(ERROR_INVALID_DATA, FALSE);
+    if (property != 1) FAIL(ERROR_INVALID_DATA, FALSE);
     const char *id = h->devs.r[d->DevInst - 1].f[0];
-    DWORD need = 2 * (u16(id, NULL) + 1);               /* REG_MULTI_SZ: the ID, then "" */
-    if (type) *type = REG_MULTI_SZ;
-    if (required) *required = need;
+    DWORD need = 2 * (u16(id, NULL) + 1);
+    *type = 7;
+    *required = need;
     if (!buf || size < need) FAIL(ERROR_INSUFFICIENT_BUFFER, FALSE);
-    WCHAR *w = xalloc(need);                             /* zeroed: the last NUL is there */
-    u16(id, w);
-    memcpy(buf, w, need);
-    free(w);
+    u16(id, (WCHAR *)buf);
+    ((WCHAR *)buf)[need / 2 - 1] = 0;
     return TRUE;
 }
 
-BOOL SetupDiDestroyDeviceInfoList(HANDLE set)
-{
-    Handle *h = handle(set, H_DEVS);
-    if (!h) FAIL(ERROR_INVALID_HANDLE, FALSE);
-    free_handle(h);
-    return TRUE;
-}
+BOOL SetupDiDestroyDeviceInfoList(HANDLE set) { return ClosePrinter(set); }
