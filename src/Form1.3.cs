@@ -41,8 +41,8 @@ namespace ILP4200_DriverInstaller
             try
             {
                 UI_ProgressbarUpdate(10);
-                var _catalogFileNameAndPath = Marshal.PtrToStringAuto(param_pDriverPackageInstallInfo + 1560); //CAT file path
-                _catalogFileNameAndPath = _catalogFileNameAndPath.Replace(Marshal.PtrToStringAuto(param_pDriverPackageInstallInfo + 1040), Marshal.PtrToStringAuto(param_pDriverPackageInstallInfo + 4160)); //Catalog file name
+                var _catalogFileNameAndPath = Marshal.PtrToStringUni(param_pDriverPackageInstallInfo + 1560); //CAT file path
+                _catalogFileNameAndPath = _catalogFileNameAndPath.Replace(Marshal.PtrToStringUni(param_pDriverPackageInstallInfo + 1040), Marshal.PtrToStringUni(param_pDriverPackageInstallInfo + 4160)); //Catalog file name
 
                 if (File.Exists(_catalogFileNameAndPath)) //excute only if the Catalog file is present
                 {

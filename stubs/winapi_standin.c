@@ -1,15 +1,16 @@
 /*
  * winapi_standin.c - plain stand-in of the Win32 spooler (winspool.drv), driver store (newdev.dll)
- * and device setup (setupapi.dll) functions the installer calls, for machines without Windows.
- * State: UTF-8 text files, one tab-separated record a line, in $WINAPI_STANDIN_DIR (./standin):
+ * and device setup (setupapi.dll) calls of the installer, for machines without Windows. State:
+ * UTF-8 text files, a tab-separated record a line, in $WINAPI_STANDIN_DIR (default ./standin):
  *   drivers   name, inf path, date MM/DD/YYYY, version a.b.c.d, hardware id
  *   printers  name, driver, port
  *   ports     name, host address, port number
  *   devices   hardware IDs of plugged-in devices (e.g. USB\VID_2E6A&PID_4200)
  *   store/    INFs staged by DiInstallDriverW
- * Strings are UTF-16. Errors go to errno, which Mono hands to Marshal.GetLastWin32Error().
+ * Strings are UTF-16; errors go to errno (for Mono's Marshal.GetLastWin32Error()).
  */
 #include <errno.h>
+#include <iconv.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -26,21 +27,20 @@ typedef uint8_t BYTE;
 typedef void *HANDLE;
 #define TRUE 1
 #define FALSE 0
-#define INVALID_HANDLE_VALUE ((HANDLE)(intptr_t)-1)
 enum {
-    ERROR_FILE_NOT_FOUND = 2, ERROR_ACCESS_DENIED = 5, ERROR_INVALID_HANDLE = 6,
-    ERROR_INVALID_DATA = 13, ERROR_INVALID_PARAMETER = 87, ERROR_INSUFFICIENT_BUFFER = 122,
-    ERROR_ALREADY_EXISTS = 183, ERROR_NO_MORE_ITEMS = 259, ERROR_UNKNOWN_PORT = 1796,
-    ERROR_UNKNOWN_PRINTER_DRIVER = 1797, ERROR_INVALID_PRINTER_NAME = 1801,
+    ERROR_FILE_NOT_FOUND = 2, ERROR_ACCESS_DENIED = 5, ERROR_INVALID_DATA = 13, ERROR_INVALID_PARAMETER = 87,
+    ERROR_INSUFFICIENT_BUFFER = 122, ERROR_ALREADY_EXISTS = 183, ERROR_NO_MORE_ITEMS = 259,
+    ERROR_UNKNOWN_PORT = 1796, ERROR_UNKNOWN_PRINTER_DRIVER = 1797, ERROR_INVALID_PRINTER_NAME = 1801,
     ERROR_PRINTER_ALREADY_EXISTS = 1802, ERROR_PRINTER_DRIVER_IN_USE = 3001
 };
-#define FAIL(err, ret) do { errno = (err); return (ret); } while (0)
+/* TRUE, or FALSE with the Win32 error e in errno, set last */
+static BOOL done(DWORD e) { if (e) errno = e; return !e; }
 
 /* the fields used here; the rest keeps Module1's layout */
 typedef struct {
     DWORD cVersion;
     WCHAR *pName, *unused[9];
-    DWORD ftDriverDate[2];                               /* FILETIME: low, high */
+    DWORD ftDriverDate[2];  /* FILETIME: low, high */
     uint64_t dwlDriverVersion;
     WCHAR *pszMfgName, *pszOEMUrl, *pszHardwareID, *pszProvider;
 } DRIVER_INFO_6W;
@@ -53,17 +53,15 @@ typedef struct { WCHAR *pName; } PORT_INFO_1W;
 typedef struct {
     WCHAR sztPortName[64];
     DWORD dwVersion, dwProtocol, cbSize, dwReserved;
-    WCHAR sztHostAddress[49], sztSNMPCommunity[33];
-    DWORD dwDoubleSpool;
-    WCHAR sztQueue[33], sztIPAddress[16];
-    BYTE Reserved[540];
+    WCHAR sztHostAddress[49];
+    BYTE unused[708];  /* SNMP community ... Reserved */
     DWORD dwPortNumber, dwSNMPEnabled, dwSNMPDevIndex;
 } PORT_DATA_1;
-typedef struct { DWORD cbSize, ClassGuid[4], DevInst; uintptr_t Reserved; } SP_DEVINFO_DATA;
-_Static_assert(sizeof(DRIVER_INFO_6W) == 136 && sizeof(PRINTER_INFO_2W) == 136 &&
-               sizeof(PORT_DATA_1) == 964 && sizeof(SP_DEVINFO_DATA) == 32, "Module1's layouts");
-
-/* ---- strings ---- */
+typedef struct { DWORD Data1; uint16_t Data2, Data3; BYTE Data4[8]; } GUID;
+typedef struct { DWORD cbSize; GUID ClassGuid; DWORD DevInst; uintptr_t Reserved; } SP_DEVINFO_DATA;
+typedef struct PRINTER_DEFAULTSW PRINTER_DEFAULTSW;
+_Static_assert(sizeof(DRIVER_INFO_6W) == 136 && sizeof(PRINTER_INFO_2W) == 136 && sizeof(PORT_DATA_1) == 964 &&
+               sizeof(SP_DEVINFO_DATA) == 32, "Module1");
 
 static void *xalloc(size_t n)
 {
@@ -72,44 +70,35 @@ static void *xalloc(size_t n)
     return p;
 }
 
+/* n bytes of s from one encoding to another, malloc'd with 4 NUL bytes after; *n: its bytes */
+static char *conv(const char *to, const char *from, const void *s, size_t *n)
+{
+    iconv_t cd = iconv_open(to, from);
+    size_t room = 2 * *n;
+    char *out = xalloc(room + 4), *o = out, *in = (char *)s;
+    iconv(cd, &in, n, &o, &room);
+    iconv_close(cd);
+    *n = o - out;
+    return out;
+}
+
 /* UTF-16 (up to the NUL or max units) -> malloc'd UTF-8; NULL gives "" */
 static char *u8n(const WCHAR *w, size_t max)
 {
-    static const BYTE lead[] = { 0, 0xC0, 0xE0, 0xF0 };
     size_t n = 0;
     while (w && n < max && w[n]) n++;
-    char *s = xalloc(3 * n + 1), *o = s;
-    for (size_t i = 0; i < n; i++) {
-        uint32_t c = w[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n && w[i + 1] >= 0xDC00 && w[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (w[++i] - 0xDC00);
-        int more = c < 0x80 ? 0 : c < 0x800 ? 1 : c < 0x10000 ? 2 : 3;   /* continuation bytes */
-        *o++ = lead[more] | c >> 6 * more;
-        while (more--) *o++ = 0x80 | (c >> 6 * more & 63);
-    }
-    return s;
+    n *= 2;
+    return conv("UTF-8", "UTF-16LE", w, &n);
 }
 #define u8(w) u8n((w), SIZE_MAX)
 
-/* UTF-8 -> UTF-16 into out (unless NULL); returns the WCHARs needed, NUL included */
-static size_t u16(const char *s, WCHAR *out)
+/* UTF-8 -> malloc'd UTF-16, two NULs after it; *bytes: its size with one NUL */
+static WCHAR *u16(const char *s, size_t *bytes)
 {
-    const BYTE *p = (const BYTE *)s;
-    size_t n = 0;
-    while (*p) {
-        uint32_t c = *p++;
-        int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0;
-        if (more) c &= 0x3F >> more;
-        while (more-- && (*p & 0xC0) == 0x80) c = c << 6 | (*p++ & 63);
-        if (c >= 0x10000) {                              /* surrogate pair */
-            if (out) out[n] = 0xD800 + ((c - 0x10000) >> 10);
-            n++, c = 0xDC00 + (c & 0x3FF);
-        }
-        if (out) out[n] = c;
-        n++;
-    }
-    if (out) out[n] = 0;
-    return n + 1;
+    *bytes = strlen(s);
+    WCHAR *w = (WCHAR *)conv("UTF-16LE", "UTF-8", s, bytes);
+    *bytes += 2;
+    return w;
 }
 
 static char *trim(char *s, const char *chars)
@@ -121,11 +110,9 @@ static char *trim(char *s, const char *chars)
 }
 
 /* a name that fits in a record field */
-static int valid(const char *s) { return *s && !strpbrk(s, "\t\r\n"); }
+static int valid(const char *s) { return s && *s && !strpbrk(s, "\t\r\n"); }
 
-/* ---- state files ---- */
-
-typedef struct { char *f[5]; } Rec;                  /* f[0] == NULL: deleted, not saved */
+typedef struct { char *f[5]; } Rec;  /* f[0] == NULL: deleted, not saved */
 typedef struct { Rec *r; int n; char *text; } Table; /* with room for one more record */
 
 static char *path(char out[4096], const char *name)
@@ -140,33 +127,32 @@ static void init(void)
 {
     static const char *files[] = { "drivers", "printers", "ports", "devices" };
     char p[4096];
+    FILE *f;
     path(p, "store/");
     for (char *c = p + 1; *c; c++)
         if (*c == '/') *c = 0, mkdir(p, 0777), *c = '/';
-    for (int i = 0; i < 4; i++) {
-        FILE *f = fopen(path(p, files[i]), "a");
-        if (f) fclose(f);
-    }
+    for (int i = 0; i < 4; i++)
+        if ((f = fopen(path(p, files[i]), "a"))) fclose(f);
 }
 
-/* a regular file's whole content, NUL-terminated; NULL if there is none */
+/* a regular file's content, NUL-terminated, *len (unless NULL) its size; NULL if none */
 static char *slurp(const char *file, size_t *len)
 {
     struct stat st;
     FILE *f;
     if (stat(file, &st) || !S_ISREG(st.st_mode) || !(f = fopen(file, "rb"))) return NULL;
     char *s = xalloc(st.st_size + 1);
-    *len = fread(s, 1, st.st_size, f);
+    size_t n = fread(s, 1, st.st_size, f);
     fclose(f);
+    if (len) *len = n;
     return s;
 }
 
 static void load(const char *name, Table *t)
 {
     char p[4096];
-    size_t len;
     init();
-    if (!(t->text = slurp(path(p, name), &len))) t->text = xalloc(1);
+    if (!(t->text = slurp(path(p, name), NULL))) t->text = xalloc(1);
     int cap = 2;
     for (char *c = t->text; *c; c++) cap += *c == '\n';
     t->r = xalloc(cap * sizeof(Rec));
@@ -199,11 +185,11 @@ static int find(const Table *t, int col, const char *key)
     return -1;
 }
 
-static int known(const char *file, const char *name)
+static int known(const char *file, int col, const char *key)
 {
     Table t;
     load(file, &t);
-    int i = find(&t, 0, name);
+    int i = find(&t, col, key);
     drop(&t);
     return i >= 0;
 }
@@ -219,8 +205,19 @@ static DWORD remove_record(const char *file, int nf, const char *name, DWORD mis
     return missing;
 }
 
-/* ---- handles: a printer's name, the XCV monitor's or a device list ---- */
+/* puts r in place of the record of its name, else at the end; 0 or a Win32 error */
+static DWORD set_record(const char *file, int nf, Rec r)
+{
+    Table t;
+    load(file, &t);
+    int i = find(&t, 0, r.f[0]);
+    t.r[i < 0 ? t.n++ : i] = r;
+    DWORD e = save(file, &t, nf);
+    drop(&t);
+    return e;
+}
 
+/* a printer, the XCV monitor or a device list */
 typedef struct { char *name; Table devs; } Handle;
 
 static Handle *new_handle(const char *name)
@@ -230,51 +227,33 @@ static Handle *new_handle(const char *name)
     return h;
 }
 
-/* ---- INF reading (the C# side reads the same lines) ---- */
+typedef struct { char *cls, *date, *ver, *hwid; } Inf;
 
-typedef struct { char *buf, *cls, *date, *ver, *hwid; } Inf;
+/* the next comma-separated field of *s, trimmed; NULL after the last */
+static char *field(char **s) { return *s ? trim(strsep(s, ","), " \t") : NULL; }
 
-/* Key=Value lines, ';' comments. [Version] gives Class and DriverVer=date,version; the model line
- * "<model>" = InstallSection, HardwareID gives the hardware ID. */
-static void parse_inf(const char *text, const char *model, Inf *o)
+/* Key=Value lines, ';' comments, read in place as the C# side does: the first Class and
+ * DriverVer=date,version; "<model>" = InstallSection, HardwareID */
+static void parse_inf(char *s, const char *model, Inf *o)
 {
-    char section[128] = "";
-    memset(o, 0, sizeof *o);
-    char *s = o->buf = strdup(text);
-    if (!strncmp(s, "\xEF\xBB\xBF", 3)) s += 3;                        /* UTF-8 BOM */
     for (char *line; (line = strsep(&s, "\n"));) {
-        int quoted = 0;
-        for (char *c = line; *c; c++)
-            if (*c == '"') quoted = !quoted;
-            else if (*c == ';' && !quoted) { *c = 0; break; }
-        line = trim(line, " \t\r");
-        if (line[0] == '[') {
-            snprintf(section, sizeof section, "%.*s", (int)strcspn(line + 1, "]"), line + 1);
-            continue;
-        }
-        char *close = line[0] == '"' ? strchr(line + 1, '"') : NULL, *eq = strchr(close ? close : line, '=');
-        if (!eq) continue;
-        *eq = 0;
-        char *key = trim(line, " \t"), *val = trim(eq + 1, " \t");
-        if (!strcasecmp(section, "Version")) {
-            if (!strcasecmp(key, "Class")) o->cls = val;
-            else if (!strcasecmp(key, "DriverVer")) o->date = trim(strsep(&val, ","), " \t"), o->ver = val;
-        } else if (close && !o->hwid) {
-            *close = 0;
-            if (!strcasecmp(line + 1, model) && strsep(&val, ",") && val) o->hwid = trim(strsep(&val, ","), " \t");
-        }
+        line[strcspn(line, ";\r")] = 0;
+        char *val = strchr(line, '='), *key;
+        if (!val) continue;
+        *val++ = 0;
+        key = trim(line, " \t"), val = trim(val, " \t");
+        if (!strcasecmp(key, "Class") && !o->cls) o->cls = val;
+        else if (!strcasecmp(key, "DriverVer") && !o->date) o->date = field(&val), o->ver = field(&val);
+        else if (*key == '"' && !o->hwid && !strcasecmp(trim(key, "\""), model) && field(&val)) o->hwid = field(&val);
     }
-    if (o->ver) o->ver = trim(o->ver, " \t");
 }
 
 /* the staged copy of an INF: store/<its file name> */
 static char *store_path(char out[4096], const char *inf)
 {
-    const char *base = inf;
-    for (const char *c = inf; *c; c++)
-        if (*c == '/' || *c == '\\') base = c + 1;
+    const char *base = strrchr(inf, '/');
     size_t n = strlen(path(out, "store/"));
-    snprintf(out + n, 4096 - n, "%s", base);
+    snprintf(out + n, 4096 - n, "%s", base ? base + 1 : inf);
     return out;
 }
 
@@ -294,26 +273,26 @@ typedef struct { BYTE *sp; DWORD need; } Out;
 
 static WCHAR *put(Out *o, const char *s)
 {
-    WCHAR *w = (WCHAR *)o->sp;
-    DWORD n = 2 * u16(s, w);
+    size_t n;
+    WCHAR *w = u16(s, &n), *at = (WCHAR *)o->sp;
+    if (at) memcpy(at, w, n), o->sp += n;
     o->need += n;
-    if (w) o->sp += n;
-    return w;
+    free(w);
+    return at;
 }
 
-/* The two-call pattern over a state file: too small a buffer (or NULL) gets the size needed and
- * ERROR_INSUFFICIENT_BUFFER; else fill() writes a struct of sz bytes for each record. */
+/* a struct of sz bytes a record; too small a buffer gets the size needed, ERROR_INSUFFICIENT_BUFFER */
 static BOOL enum_state(const char *file, size_t sz, void (*fill)(const Rec *, void *, Out *),
                        BYTE *buf, DWORD cb, DWORD *needed, DWORD *returned)
 {
-    BYTE scratch[sizeof(DRIVER_INFO_6W)];
+    BYTE scratch[sizeof(DRIVER_INFO_6W)] = { 0 };
     Table t;
     load(file, &t);
     Out o = { NULL, t.n * sz };
     for (int i = 0; i < t.n; i++) fill(&t.r[i], scratch, &o);
     *needed = o.need;
     *returned = 0;
-    if (o.need > cb || (!buf && o.need)) { drop(&t); FAIL(ERROR_INSUFFICIENT_BUFFER, FALSE); }
+    if (o.need > cb) { drop(&t); return done(ERROR_INSUFFICIENT_BUFFER); }
     o.sp = buf + t.n * sz;
     for (int i = 0; i < t.n; i++) memset(buf + i * sz, 0, sz), fill(&t.r[i], buf + i * sz, &o);
     *returned = t.n;
@@ -324,13 +303,13 @@ static BOOL enum_state(const char *file, size_t sz, void (*fill)(const Rec *, vo
 static void fill_driver(const Rec *r, void *item, Out *o)
 {
     DRIVER_INFO_6W *d = item;
-    uint64_t a = 0, b = 0, c = 0, v = 0, ft = file_time(r->f[2]);
-    sscanf(r->f[3], "%lu.%lu.%lu.%lu", &a, &b, &c, &v);
-    d->cVersion = 3;
+    uint64_t ft = file_time(r->f[2]);
+    char *v = r->f[3];
     d->pName = put(o, r->f[0]);
     d->pszHardwareID = put(o, r->f[4]);
     d->ftDriverDate[0] = (DWORD)ft, d->ftDriverDate[1] = ft >> 32;
-    d->dwlDriverVersion = (a & 0xFFFF) << 48 | (b & 0xFFFF) << 32 | (c & 0xFFFF) << 16 | (v & 0xFFFF);
+    for (int k = 0; k < 4; k++, v += *v == '.')  /* a.b.c.d: 16 bits each */
+        d->dwlDriverVersion = d->dwlDriverVersion << 16 | (strtoul(v, &v, 10) & 0xFFFF);
 }
 
 static void fill_printer(const Rec *r, void *item, Out *o)
@@ -343,7 +322,6 @@ static void fill_printer(const Rec *r, void *item, Out *o)
 
 static void fill_port(const Rec *r, void *item, Out *o) { ((PORT_INFO_1W *)item)->pName = put(o, r->f[0]); }
 
-/* levels 6, 2 and 1: the only ones there are here */
 #define ENUM(file, type, fill) enum_state(file, sizeof(type), fill, buf, cb, needed, returned)
 BOOL EnumPrinterDriversW(WCHAR *server, WCHAR *env, DWORD level, BYTE *buf, DWORD cb, DWORD *needed, DWORD *returned)
 { return ENUM("drivers", DRIVER_INFO_6W, fill_driver); }
@@ -353,62 +331,55 @@ BOOL EnumPortsW(WCHAR *server, DWORD level, BYTE *buf, DWORD cb, DWORD *needed, 
 { return ENUM("ports", PORT_INFO_1W, fill_port); }
 
 /* the Standard TCP/IP port monitor (XCV) or an existing printer */
-BOOL OpenPrinterW(WCHAR *printer, HANDLE *ph, void *defaults)
+BOOL OpenPrinterW(WCHAR *printer, HANDLE *ph, PRINTER_DEFAULTSW *defaults)
 {
     char *name = u8(printer);
-    int ok = !strcasecmp(name, ",XcvMonitor Standard TCP/IP Port") || (valid(name) && known("printers", name));
+    int ok = !strcasecmp(name, ",XcvMonitor Standard TCP/IP Port") || known("printers", 0, name);
     *ph = ok ? new_handle(name) : NULL;
     free(name);
-    if (!ok) FAIL(ERROR_INVALID_PRINTER_NAME, FALSE);
-    return TRUE;
+    return done(ok ? 0 : ERROR_INVALID_PRINTER_NAME);
 }
 
 BOOL ClosePrinter(HANDLE hp)
 {
     Handle *h = hp;
-    if (!h || hp == INVALID_HANDLE_VALUE) FAIL(ERROR_INVALID_HANDLE, FALSE);
     free(h->name), drop(&h->devs), free(h);
     return TRUE;
 }
 
-/* AddPrinterW (h NULL) and the SetPrinterW rename: a valid name no other printer has; a new
- * printer needs an installed driver and an existing port */
-static Handle *put_printer(Handle *h, PRINTER_INFO_2W *pi)
+/* a valid name no other printer has, an installed driver and an existing port */
+HANDLE AddPrinterW(WCHAR *server, DWORD level, PRINTER_INFO_2W *pi)
 {
     char *name = u8(pi->pPrinterName), *drv = u8(pi->pDriverName), *port = u8(pi->pPortName);
-    Table t;
-    load("printers", &t);
-    int i = h ? find(&t, 0, h->name) : t.n, j = find(&t, 0, name);
-    DWORD e = i < 0 || !valid(name) ? ERROR_INVALID_PRINTER_NAME
-            : j >= 0 && j != i ? ERROR_PRINTER_ALREADY_EXISTS
-            : h ? 0
-            : !known("drivers", drv) ? ERROR_UNKNOWN_PRINTER_DRIVER
-            : !known("ports", port) ? ERROR_UNKNOWN_PORT : 0;
-    if (!e) {
-        if (!h) t.r[t.n++] = (Rec){ { name, drv, port } };        /* i is this new record */
-        t.r[i].f[0] = name;
-        e = save("printers", &t, 3);
-    }
-    if (!e && h) free(h->name), h->name = strdup(name);
-    else if (!e) h = new_handle(name);
-    drop(&t), free(name), free(drv), free(port);
-    if (e) FAIL(e, NULL);
+    DWORD e = !valid(name) ? ERROR_INVALID_PRINTER_NAME
+            : known("printers", 0, name) ? ERROR_PRINTER_ALREADY_EXISTS
+            : !known("drivers", 0, drv) ? ERROR_UNKNOWN_PRINTER_DRIVER
+            : !known("ports", 0, port) ? ERROR_UNKNOWN_PORT : set_record("printers", 3, (Rec){ { name, drv, port } });
+    Handle *h = e ? NULL : new_handle(name);
+    free(name), free(drv), free(port);
+    done(e);
     return h;
 }
 
-HANDLE AddPrinterW(WCHAR *server, DWORD level, PRINTER_INFO_2W *pi) { return put_printer(NULL, pi); }
-
-/* level 2: renames the handle's printer (same name: nothing to do) */
+/* level 2: renames the handle's printer to a valid name no other printer has */
 BOOL SetPrinterW(HANDLE hp, DWORD level, PRINTER_INFO_2W *pi, DWORD command)
 {
-    return put_printer(hp, pi) != NULL;
+    Handle *h = hp;
+    char *name = u8(pi->pPrinterName);
+    Table t;
+    load("printers", &t);
+    int i = find(&t, 0, h->name), j = find(&t, 0, name);
+    DWORD e = i < 0 || !valid(name) ? ERROR_INVALID_PRINTER_NAME
+            : j >= 0 && j != i ? ERROR_PRINTER_ALREADY_EXISTS : (t.r[i].f[0] = name, save("printers", &t, 3));
+    drop(&t);
+    if (e) free(name);
+    else free(h->name), h->name = name;
+    return done(e);
 }
 
 BOOL DeletePrinter(HANDLE hp)
 {
-    DWORD e = remove_record("printers", 3, ((Handle *)hp)->name, ERROR_INVALID_PRINTER_NAME);
-    if (e) FAIL(e, FALSE);
-    return TRUE;
+    return done(remove_record("printers", 3, ((Handle *)hp)->name, ERROR_INVALID_PRINTER_NAME));
 }
 
 /* there is no property sheet to show */
@@ -417,59 +388,41 @@ BOOL PrinterProperties(HANDLE hwnd, HANDLE hp) { return TRUE; }
 BOOL DeletePrinterDriverExW(WCHAR *server, WCHAR *env, WCHAR *driver, DWORD flags, DWORD version)
 {
     char *name = u8(driver);
-    Table p;
-    load("printers", &p);
-    DWORD e = !known("drivers", name) ? ERROR_UNKNOWN_PRINTER_DRIVER
-            : find(&p, 1, name) >= 0 ? ERROR_PRINTER_DRIVER_IN_USE : remove_record("drivers", 5, name, 0);
-    drop(&p), free(name);
-    if (e) FAIL(e, FALSE);
-    return TRUE;
+    DWORD e = known("printers", 1, name) ? ERROR_PRINTER_DRIVER_IN_USE
+            : remove_record("drivers", 5, name, ERROR_UNKNOWN_PRINTER_DRIVER);
+    free(name);
+    return done(e);
 }
 
-/* the Standard TCP/IP port monitor's "AddPort" (the only data name done); as on Windows the
- * result is in *status */
+/* the Standard TCP/IP port monitor's "AddPort"; as on Windows the result is in *status */
 BOOL XcvDataW(HANDLE hx, WCHAR *data_name, PORT_DATA_1 *in, DWORD cb_in, BYTE *out, DWORD cb_out,
               DWORD *needed, DWORD *status)
 {
     char *name = u8n(in->sztPortName, 64), *host = u8n(in->sztHostAddress, 49), num[16];
-    Table t;
     snprintf(num, sizeof num, "%u", in->dwPortNumber);
-    load("ports", &t);
     *needed = 0;
     *status = !valid(name) || strpbrk(host, "\t\r\n") ? ERROR_INVALID_PARAMETER
-            : find(&t, 0, name) >= 0 ? ERROR_ALREADY_EXISTS : 0;
-    if (!*status) t.r[t.n++] = (Rec){ { name, host, num } }, *status = save("ports", &t, 3);
-    drop(&t), free(name), free(host);
+            : known("ports", 0, name) ? ERROR_ALREADY_EXISTS : set_record("ports", 3, (Rec){ { name, host, num } });
+    free(name), free(host);
     return TRUE;
 }
 
-/* Installs a printer driver from a package staged by DiInstallDriverW; returns an HRESULT.
- * An INF not staged (no copy of its file name in store/) is not in the driver store:
- * ERROR_FILE_NOT_FOUND, as for a missing INF. */
+/* Installs a driver from an INF staged by DiInstallDriverW (else as if missing); an HRESULT */
 HRESULT InstallPrinterDriverFromPackageW(WCHAR *server, WCHAR *inf_path, WCHAR *driver, WCHAR *env, DWORD flags)
 {
-    char *inf = u8(inf_path), *drv = u8(driver), *text = NULL, staged[4096];
-    size_t len;
+    char *inf = u8(inf_path), *drv = u8(driver), *text, staged[4096];
     Inf info = { 0 };
-    DWORD e = 0;
-    if (!valid(drv)) e = ERROR_INVALID_PARAMETER;
-    else if (!(text = slurp(inf, &len)) || access(store_path(staged, inf), R_OK)) e = ERROR_FILE_NOT_FOUND;
+    DWORD e;
+    if (!(text = slurp(inf, NULL)) || access(store_path(staged, inf), R_OK)) e = ERROR_FILE_NOT_FOUND;
     else {
         parse_inf(text, drv, &info);
-        e = !info.cls || strcasecmp(info.cls, "Printer") || !info.hwid || !valid(info.hwid) ? ERROR_UNKNOWN_PRINTER_DRIVER
-          : !file_time(info.date) || !info.ver ? ERROR_INVALID_DATA : 0;
+        e = !info.cls || strcasecmp(info.cls, "Printer") || !valid(info.hwid) || !valid(drv)
+          ? ERROR_UNKNOWN_PRINTER_DRIVER : !file_time(info.date) || !info.ver ? ERROR_INVALID_DATA : 0;
     }
-    if (!e) {
-        Table t;
-        load("drivers", &t);
-        int i = find(&t, 0, drv);
-        t.r[i < 0 ? t.n++ : i] = (Rec){ { drv, inf, info.date, info.ver, info.hwid } };
-        e = save("drivers", &t, 5);
-        drop(&t);
-    }
-    free(info.buf), free(text), free(inf), free(drv);
+    if (!e) e = set_record("drivers", 5, (Rec){ { drv, inf, info.date, info.ver, info.hwid } });
+    free(text), free(inf), free(drv);
     errno = e;
-    return e ? (HRESULT)(0x80070000u | e) : 0;        /* HRESULT_FROM_WIN32 */
+    return e ? (HRESULT)(0x80070000u | e) : 0;  /* HRESULT_FROM_WIN32 */
 }
 
 /* ---- newdev.dll ---- */
@@ -479,42 +432,36 @@ BOOL DiInstallDriverW(HANDLE hwnd, WCHAR *inf_path, DWORD flags, BOOL *need_rebo
 {
     char *inf = u8(inf_path), *text, dst[4096];
     size_t len;
-    DWORD e = 0;
+    DWORD e = ERROR_FILE_NOT_FOUND;
     init();
-    if (!(text = slurp(inf, &len))) e = ERROR_FILE_NOT_FOUND;
-    else {
+    if ((text = slurp(inf, &len))) {
         FILE *f = fopen(store_path(dst, inf), "wb");
-        if (!f || fwrite(text, 1, len, f) != len) e = ERROR_ACCESS_DENIED;
-        if (f && fclose(f)) e = ERROR_ACCESS_DENIED;
+        e = !f || (fwrite(text, 1, len, f) != len) | fclose(f) ? ERROR_ACCESS_DENIED : 0;
     }
     free(text), free(inf);
-    if (e) FAIL(e, FALSE);
     *need_reboot = FALSE;
-    return TRUE;
+    return done(e);
 }
 
 /* ---- setupapi.dll ---- */
 
 /* the plugged-in devices (devices file); with an enumerator ("USB") only its IDs (USB\...) */
-HANDLE SetupDiGetClassDevsW(const void *class_guid, WCHAR *enumerator, HANDLE hwnd, DWORD flags)
+HANDLE SetupDiGetClassDevsW(const GUID *class_guid, WCHAR *enumerator, HANDLE hwnd, DWORD flags)
 {
-    char *en = u8(enumerator);
-    size_t k = strlen(en);
-    Handle *h = new_handle(en);
-    load("devices", &h->devs);
-    int n = 0;
-    for (int i = 0; i < h->devs.n; i++) {
-        const char *id = h->devs.r[i].f[0];
-        if (!k || (!strncasecmp(id, en, k) && id[k] == '\\')) h->devs.r[n++] = h->devs.r[i];
-    }
-    h->devs.n = n;
-    free(en);
+    Handle *h = xalloc(sizeof *h);
+    Table *t = &h->devs;
+    char *en = h->name = u8(enumerator);
+    size_t k = strlen(en), n = 0;
+    load("devices", t);
+    for (int i = 0; i < t->n; i++)
+        if (!k || (!strncasecmp(t->r[i].f[0], en, k) && t->r[i].f[0][k] == '\\')) t->r[n++] = t->r[i];
+    t->n = n;
     return h;
 }
 
 BOOL SetupDiEnumDeviceInfo(HANDLE set, DWORD index, SP_DEVINFO_DATA *d)
 {
-    if (index >= (DWORD)((Handle *)set)->devs.n) FAIL(ERROR_NO_MORE_ITEMS, FALSE);
+    if (index >= (DWORD)((Handle *)set)->devs.n) return done(ERROR_NO_MORE_ITEMS);
     *d = (SP_DEVINFO_DATA){ sizeof *d, { 0 }, index + 1, 0 };
     return TRUE;
 }
@@ -524,16 +471,14 @@ BOOL SetupDiGetDeviceRegistryPropertyW(HANDLE set, SP_DEVINFO_DATA *d, DWORD pro
                                        BYTE *buf, DWORD size, DWORD *required)
 {
     Handle *h = set;
-    if (d->DevInst < 1 || d->DevInst > (DWORD)h->devs.n) FAIL(ERROR_INVALID_PARAMETER, FALSE);
-    if (property != 1) FAIL(ERROR_INVALID_DATA, FALSE);
-    const char *id = h->devs.r[d->DevInst - 1].f[0];
-    DWORD need = 2 * (u16(id, NULL) + 1);
+    if (property != 1 || d->DevInst - 1 >= (DWORD)h->devs.n) return done(ERROR_INVALID_PARAMETER);
+    size_t need;
+    WCHAR *w = u16(h->devs.r[d->DevInst - 1].f[0], &need);
     *type = 7;
-    *required = need;
-    if (!buf || size < need) FAIL(ERROR_INSUFFICIENT_BUFFER, FALSE);
-    u16(id, (WCHAR *)buf);
-    ((WCHAR *)buf)[need / 2 - 1] = 0;
-    return TRUE;
+    *required = need += 2;
+    if (size >= need) memcpy(buf, w, need);
+    free(w);
+    return done(size < need ? ERROR_INSUFFICIENT_BUFFER : 0);
 }
 
 BOOL SetupDiDestroyDeviceInfoList(HANDLE set) { return ClosePrinter(set); }

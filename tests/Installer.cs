@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -31,6 +32,18 @@ namespace ILP4200_DriverInstaller.Tests
         public static string AppDir = Path.GetDirectoryName(typeof(Form1).Assembly.Location);
         public static string Cab = Path.Combine(AppDir, "ILP4200_Driver.cab");
 
+        /* One UI thread for all tests: WinForms keeps its synchronization context on the first one. */
+        static readonly BlockingCollection<Action> Work = StartUIThread();
+
+        static BlockingCollection<Action> StartUIThread()
+        {
+            var work = new BlockingCollection<Action>();
+            var ui = new Thread(() => { foreach (Action action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            return work;
+        }
+
         public static void Run(Action<Installer> body, string standIn = null)
         {
             Installer host = new Installer();
@@ -39,7 +52,8 @@ namespace ILP4200_DriverInstaller.Tests
             Directory.CreateDirectory(host.StandIn);
             Environment.SetEnvironmentVariable("WINAPI_STANDIN_DIR", host.StandIn);
 
-            Thread ui = new Thread(() =>
+            var done = new ManualResetEventSlim();
+            Work.Add(() =>
             {
                 var timer = new System.Windows.Forms.Timer { Interval = 20 };
                 try
@@ -59,11 +73,10 @@ namespace ILP4200_DriverInstaller.Tests
                 {
                     timer.Dispose();
                     if (!host.Form.IsDisposed) host.Form.Dispose();
+                    done.Set();
                 }
             });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            if (!ui.Join(TimeSpan.FromMinutes(2))) throw new TimeoutException("the form did not finish");
+            if (!done.Wait(TimeSpan.FromMinutes(2))) throw new TimeoutException("the form did not finish");
             if (failure != null) throw new Exception(failure.Message, failure);
         }
 
