@@ -27,7 +27,8 @@ namespace ILP4200_DriverInstaller.Tests
         public string StandIn;
         public readonly List<string> Messages = new List<string>();
         public DialogResult Answer = DialogResult.Yes;
-        readonly Queue<Action> later = new Queue<Action>();
+        Func<bool> ready;
+        Action then;
 
         public static string AppDir = Path.GetDirectoryName(typeof(Form1).Assembly.Location);
         public static string Cab = Path.Combine(AppDir, "ILP4200_Driver.cab");
@@ -87,11 +88,15 @@ namespace ILP4200_DriverInstaller.Tests
                 Messages.Add((string)box.GetType().GetField("msgbox_text", Members).GetValue(box));
                 box.DialogResult = Answer;
             }
-            if (later.Count > 0) later.Dequeue()();
+            if (ready != null && ready())
+            {
+                ready = null;
+                then();
+            }
         }
 
-        /* Runs the action on a later timer tick, e.g. while the form waits in a loop of its own. */
-        public void Later(Action action) { later.Enqueue(action); }
+        /* Runs the action on the first timer tick when ready, e.g. while the form waits in a loop of its own. */
+        public void When(Func<bool> ready, Action then) { this.then = then; this.ready = ready; }
 
         public T Get<T>(string name) { return (T)typeof(Form1).GetField(name, Members).GetValue(Form); }
 
@@ -137,7 +142,7 @@ namespace ILP4200_DriverInstaller.Tests
         }
 
         /* Welcome > Next > options on the Selection page > Next. */
-        public void Select(bool driver, bool printer = false, string ip = null, string port = null, bool usb = false)
+        public void Select(bool driver, bool printer = false, string ip = null, string port = null, bool usb = false, bool next = true)
         {
             if (Page.Name != "SelectionTabPage") Click("Welcome_NextButton");
             Get<CheckBox>("Select_DriverUpdateCheckBox").Checked = driver;
@@ -150,7 +155,7 @@ namespace ILP4200_DriverInstaller.Tests
                 if (port != null) Get<TextBox>("PortNameTextBox").Text = port;
             }
             Application.DoEvents();
-            Click("Select_NextButton");
+            if (next) Click("Select_NextButton");
         }
 
         /* The sample package, repacked without the files that match the pattern, for one body. */
