@@ -44,11 +44,7 @@ namespace ILP4200_DriverInstaller
         private int g_BGWLastError;
         private string g_UnpackDirectoryPathStr = Path.Combine(Path.GetTempPath(), "KD_DriverCab_Temp");
 
-        /*
-         * Description: Language resources, first page and, with options, the silent installation
-         * Parameter: null
-         * Return: null
-         */
+        /* Language resources, first page and, with options, the silent installation */
         private void UI_InitMainWindow()
         {
             UI_ResourceManager = new ResourceManager[]
@@ -127,11 +123,7 @@ namespace ILP4200_DriverInstaller
             return Module1.g_SilentInstall;
         }
 
-        /*
-         * Description: Silent installation: the install steps with their results on the console
-         * Parameter: null
-         * Return: null
-         */
+        /* Silent installation: the install steps with their results on the console */
         private void SilentDriver_Install()
         {
             string version = UI_ResourceManager[UI_SelectedLanguage].GetString("StrRes_InstallerVersion");
@@ -151,7 +143,6 @@ namespace ILP4200_DriverInstaller
 
         /*
          * Description: Unpack the driver package (cab beside the program) and read its printer INF
-         * Parameter: null
          * Return: 1: Success, 0: Fail
          */
         private unsafe int UI_UnpackDriverPackage()
@@ -257,13 +248,10 @@ namespace ILP4200_DriverInstaller
             return Marshal.PtrToStringUni(g_pDriverPackageInstallInfo + (param_Index * 520));
         }
 
-        /*
-         * Description: Selection page: installed drivers and printers, package details, ports
-         * Parameter: null
-         * Return: null
-         */
+        /* Selection page: installed drivers and printers, package details, ports */
         private void UI_UpdateSelectionPage()
         {
+            Module1.gCancelPrinterAdd = 0;
             UI_FillDriverTree(InstalledDriverTreeView);
 
             Select_PortComboBox.Items.Clear();
@@ -294,7 +282,6 @@ namespace ILP4200_DriverInstaller
         /*
          * Description: Tree of the installed ILP4200 drivers with the printers that use them
          * Parameter: tree view to fill
-         * Return: null
          */
         private void UI_FillDriverTree(TreeView param_TreeView)
         {
@@ -401,7 +388,6 @@ namespace ILP4200_DriverInstaller
         /*
          * Description: Mark an installation step done or failed; the silent install prints it
          * Parameter: tree node name, result
-         * Return: null
          */
         private void UI_InstallationStepDone(string param_NodeName, bool param_Success)
         {
@@ -686,8 +672,7 @@ namespace ILP4200_DriverInstaller
             }
             foreach (string part in parts)
             {
-                if ((part.Length == 0) || (part.Length > 3) || !Regex.IsMatch(part, "^[0-9]+$") ||
-                    !byte.TryParse(part, out number))
+                if (!Regex.IsMatch(part, "^[0-9]{1,3}$") || !byte.TryParse(part, out number))
                 {
                     return 0;
                 }
@@ -715,7 +700,6 @@ namespace ILP4200_DriverInstaller
 
         /*
          * Description: Add the printer: TCP/IP port and printer, or wait for the USB device
-         * Parameter: null
          * Return: 1: Success, 0: Fail or waiting for the USB device
          */
         private int UI_AddNewPrinter()
@@ -724,7 +708,6 @@ namespace ILP4200_DriverInstaller
             string drivername = UI_GetPackageInfo(PKG_DRIVER_NAME);
             string printername = drivername;
 
-            Module1.gCancelPrinterAdd = 0;
             UI_InstallationTreeNodeSelect("AddPrinter", 0);
 
             if (!silent && Select_PnPRadioButton.Checked)
@@ -760,7 +743,6 @@ namespace ILP4200_DriverInstaller
 
         /*
          * Description: Is a USB device with the package's VID and PID present
-         * Parameter: null
          * Return: 1: found, 0: not found
          */
         private int UI_PnPDeviceAdded()
@@ -943,11 +925,7 @@ namespace ILP4200_DriverInstaller
             UI_UpdateAdvTabPrinterPageTable();
         }
 
-        /*
-         * Description: Release what the form holds besides its controls
-         * Parameter: null
-         * Return: null
-         */
+        /* Release what the form holds besides its controls */
         private void DisposeManagedResources()
         {
             // The field starts as null and keeps that value unless InitializeComponent creates

@@ -35,11 +35,16 @@ namespace ILP4200_DriverInstaller.Tests
 
         /* One UI thread for all tests: WinForms keeps its synchronization context on the first one. */
         static readonly BlockingCollection<Action> Work = StartUIThread();
+        static Exception handlerFailure;
 
         static BlockingCollection<Action> StartUIThread()
         {
             var work = new BlockingCollection<Action>();
-            var ui = new Thread(() => { foreach (Action action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            var ui = new Thread(() =>
+            {
+                Application.ThreadException += (s, e) => handlerFailure = handlerFailure ?? e.Exception;
+                foreach (Action action in work.GetConsumingEnumerable()) action();
+            }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             return work;
@@ -64,7 +69,9 @@ namespace ILP4200_DriverInstaller.Tests
                     timer.Start();
                     host.Form.Show();
                     Application.DoEvents();
+                    handlerFailure = null;
                     body(host);
+                    if (handlerFailure != null) throw handlerFailure;
                 }
                 catch (Exception ex)
                 {
@@ -144,7 +151,7 @@ namespace ILP4200_DriverInstaller.Tests
         /* Welcome > Next > options on the Selection page > Next. */
         public void Select(bool driver, bool printer = false, string ip = null, string port = null, bool usb = false, bool next = true)
         {
-            if (Page.Name != "SelectionTabPage") Click("Welcome_NextButton");
+            if (Page != Get<TabPage>("SelectionTabPage")) Click("Welcome_NextButton");
             Get<CheckBox>("Select_DriverUpdateCheckBox").Checked = driver;
             Get<CheckBox>("Select_AddPrinterCheckBox").Checked = printer;
             if (usb) Get<RadioButton>("Select_PnPRadioButton").Checked = true;

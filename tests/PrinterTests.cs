@@ -139,7 +139,7 @@ namespace ILP4200_DriverInstaller.Tests
         {
             Installer.Run(ui =>
             {
-                ui.When(() => ui.Page == ui.Get<TabPage>("InstallTabPage"), () => ui.Click("Install_CancelButton"));
+                ui.When(() => ui.Get<Button>("Install_CancelButton").Visible, () => ui.Click("Install_CancelButton"));
                 ui.Select(driver: false, printer: true, usb: true);
                 Assert.Same(ui.Get<TabPage>("StatusTabPage"), ui.Page);
                 Assert.False(ui.Get<Button>("Install_NextButton").Enabled);
