@@ -26,7 +26,6 @@ namespace ILP4200_DriverInstaller.Tests
         public Form1 Form;
         public string StandIn;
         public readonly List<string> Messages = new List<string>();
-        public DialogResult Answer = DialogResult.Yes;
         Func<bool> ready;
         Action then;
 
@@ -93,7 +92,7 @@ namespace ILP4200_DriverInstaller.Tests
             foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
             {
                 Messages.Add((string)box.GetType().GetField("msgbox_text", Members).GetValue(box));
-                box.DialogResult = Answer;
+                box.DialogResult = DialogResult.Yes;
             }
             if (ready != null && ready())
             {
@@ -131,15 +130,6 @@ namespace ILP4200_DriverInstaller.Tests
         public string Node(string name)
         {
             return Get<TreeView>("InstallationTreeView").Nodes.Find(name, true)[0].Text;
-        }
-
-        public static IEnumerable<string> Texts(TreeNodeCollection nodes)
-        {
-            foreach (TreeNode node in nodes)
-            {
-                yield return node.Text;
-                foreach (string text in Texts(node.Nodes)) yield return "  " + text;
-            }
         }
 
         public string[] State(string file)
@@ -187,20 +177,13 @@ namespace ILP4200_DriverInstaller.Tests
             }
         }
 
-        public static string Tool(string file, string args, string input = null, int waitMs = 60000)
+        static void Tool(string file, string args)
         {
             var start = new ProcessStartInfo(file, args)
             {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true
+                UseShellExecute = false
             };
-            using (Process process = Process.Start(start))
-            {
-                if (input != null) process.StandardInput.Write(input);
-                process.StandardInput.Close();
-                string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(waitMs), file + " did not end");
-                return output;
-            }
+            using (Process process = Process.Start(start)) Assert.True(process.WaitForExit(60000), file + " did not end");
         }
     }
 }
