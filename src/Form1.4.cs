@@ -255,8 +255,7 @@ namespace ILP4200_DriverInstaller
             UI_FillDriverTree(InstalledDriverTreeView);
 
             Select_PortComboBox.Items.Clear();
-            foreach (Module1.PORT_INFO_1 port in UI_EnumList<Module1.PORT_INFO_1>(
-                         (IntPtr b, uint s, out uint n, out uint r) => Module1.EnumPortsW(null, 1, b, s, out n, out r)))
+            foreach (Module1.PORT_INFO_1 port in UI_EnumPorts())
             {
                 Select_PortComboBox.Items.Add(port.pName);
             }
@@ -357,6 +356,12 @@ namespace ILP4200_DriverInstaller
         {
             return UI_EnumList<Module1.DRIVER_INFO_6>((IntPtr b, uint s, out uint n, out uint r) =>
                        Module1.EnumPrinterDriversW(null, null, 6, b, s, out n, out r));
+        }
+
+        private List<Module1.PORT_INFO_1> UI_EnumPorts()
+        {
+            return UI_EnumList<Module1.PORT_INFO_1>((IntPtr b, uint s, out uint n, out uint r) =>
+                       Module1.EnumPortsW(null, 1, b, s, out n, out r));
         }
 
         private List<Module1.PRINTER_INFO_2> UI_EnumPrinters()
@@ -687,8 +692,7 @@ namespace ILP4200_DriverInstaller
          */
         private int UI_TCPPortNameExists(string param_PortName)
         {
-            foreach (Module1.PORT_INFO_1 port in UI_EnumList<Module1.PORT_INFO_1>(
-                         (IntPtr b, uint s, out uint n, out uint r) => Module1.EnumPortsW(null, 1, b, s, out n, out r)))
+            foreach (Module1.PORT_INFO_1 port in UI_EnumPorts())
             {
                 if (string.Equals(port.pName, param_PortName, StringComparison.OrdinalIgnoreCase))
                 {
