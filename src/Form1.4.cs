@@ -467,7 +467,7 @@ namespace ILP4200_DriverInstaller
                     bool deleted = true;
                     foreach (Module1.PRINTER_INFO_2 printer in UI_EnumPrinters())
                     {
-                        if ((printer.pDriverName == drivername) && !UI_DeletePrinter(printer.pPrinterName))
+                        if ((printer.pDriverName == drivername) && !UI_PrinterCall(printer.pPrinterName, Module1.DeletePrinter))
                         {
                             deleted = false;
                         }
@@ -594,14 +594,15 @@ namespace ILP4200_DriverInstaller
             return true;
         }
 
-        private bool UI_DeletePrinter(string param_Name)
+        /* Open a printer, make one call on its handle and close it; a failed call shows its error */
+        private bool UI_PrinterCall(string param_Name, Func<IntPtr, bool> param_Call)
         {
             IntPtr handle;
             bool ret = false;
 
             if (UI_OpenPrinter(param_Name, out handle))
             {
-                ret = Module1.DeletePrinter(handle);
+                ret = param_Call(handle);
                 int error = Marshal.GetLastWin32Error();
                 Module1.ClosePrinter(handle);
                 if (!ret)
@@ -857,7 +858,6 @@ namespace ILP4200_DriverInstaller
 
         private void UI_Adv_PrinterNameChangeButton_Handler()
         {
-            IntPtr handle;
             int index = Adv_PrinterPagePrinterListBox.SelectedIndex;
             string name = Adv_PrinterNameTextBox.Text.Trim();
 
@@ -867,39 +867,23 @@ namespace ILP4200_DriverInstaller
             }
 
             Module1.PRINTER_INFO_2 printer = UI_ReadInfoData<Module1.PRINTER_INFO_2>(g_PrinterInfoDataList, (uint)index);
-            if (UI_OpenPrinter(printer.pPrinterName, out handle))
+            UI_PrinterCall(printer.pPrinterName, handle =>
             {
                 printer.pPrinterName = name;
-                bool ret = Module1.SetPrinterW(handle, 2, ref printer, 0);
-                int error = Marshal.GetLastWin32Error();
-                Module1.ClosePrinter(handle);
-                if (!ret)
-                {
-                    UI_ShowWin32Error(error);
-                }
-            }
+                return Module1.SetPrinterW(handle, 2, ref printer, 0);
+            });
             UI_UpdateAdvTabPrinterPageTable();
         }
 
         private void UI_Adv_PrinterConfigButton_Handler()
         {
-            IntPtr handle;
-
             if (Adv_PrinterPagePrinterListBox.SelectedIndex == -1)
             {
                 return;
             }
 
-            if (UI_OpenPrinter(Adv_PrinterPagePrinterListBox.SelectedItem.ToString(), out handle))
-            {
-                bool ret = Module1.PrinterProperties(Handle, handle);
-                int error = Marshal.GetLastWin32Error();
-                Module1.ClosePrinter(handle);
-                if (!ret)
-                {
-                    UI_ShowWin32Error(error);
-                }
-            }
+            UI_PrinterCall(Adv_PrinterPagePrinterListBox.SelectedItem.ToString(),
+                           handle => Module1.PrinterProperties(Handle, handle));
             UI_UpdateAdvTabPrinterPageTable();
         }
 
@@ -925,7 +909,7 @@ namespace ILP4200_DriverInstaller
                 return;
             }
 
-            UI_DeletePrinter(Adv_PrinterPagePrinterListBox.SelectedItem.ToString());
+            UI_PrinterCall(Adv_PrinterPagePrinterListBox.SelectedItem.ToString(), Module1.DeletePrinter);
             UI_UpdateAdvTabPrinterPageTable();
         }
 
