@@ -117,7 +117,7 @@ namespace ILP4200_DriverInstaller
                                 {
                                     if ((Module1.gInstallCertificate != 0) || (Module1.g_SilentInstall != 0))
                                     { //move forward only if (install cert is true and Cert not already present in store)
-                                        if (!_authroityKeyVerifyStore.Certificates.Contains(_elem[_index].Certificate))
+                                        if (!_trustedCompanyStore.Certificates.Contains(_elem[_index].Certificate))
                                         {
                                             if (NewIndex == 0)
                                             {
@@ -127,14 +127,14 @@ namespace ILP4200_DriverInstaller
 
                                             System.Windows.Forms.Application.DoEvents();
 
-                                            _authroityKeyVerifyStore.Add(_elem[_index].Certificate);
+                                            _trustedCompanyStore.Add(_elem[_index].Certificate);
 
                                             Module1.Sleep(1000);
 
                                             System.Windows.Forms.Application.DoEvents();
                                         }
                                     }
-                                    if (_authroityKeyVerifyStore.Certificates.Contains(_elem[_index].Certificate) == _funcSuccess)
+                                    if (_trustedCompanyStore.Certificates.Contains(_elem[_index].Certificate) == _funcSuccess)
                                     {
                                         _cntOk++;
                                         UI_ProgressbarUpdate(60);

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Xunit;
 
@@ -68,6 +70,28 @@ namespace ILP4200_DriverInstaller.Tests
             string output = Run("-i 1 -c missing.cer -x");
             Assert.Contains("Check certificate \u2717", output);
             Assert.Contains("Install drivers \u2713", output);
+        }
+
+        [Fact]
+        public void AnIntermediateCertificateGoesAmongTheIntermediatesNotTheRoots()
+        {
+            Directory.CreateDirectory(standIn);
+            string ca = Path.Combine(standIn, "ca");
+            foreach (string args in new[] { "Root -keyout {0}.key -out {0}.pem", "Intermediate -keyout /dev/null -CA {0}.pem -CAkey {0}.key -outform DER -out {0}.cer" })
+                using (Process openssl = Start("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=" + string.Format(args, ca)))
+                    Assert.True(openssl.WaitForExit(60000));
+            var intermediate = new X509Certificate2(ca + ".cer");
+            Run("-i 1 -c " + ca + ".cer -x");
+            bool[] held = new[] { StoreName.AuthRoot, StoreName.CertificateAuthority }.Select(name =>
+            {
+                var store = new X509Store(name, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadWrite);
+                bool contains = store.Certificates.Contains(intermediate);
+                store.Remove(intermediate);
+                store.Close();
+                return contains;
+            }).ToArray();
+            Assert.Equal(new[] { false, true }, held);
         }
 
         [Fact]
