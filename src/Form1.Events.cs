@@ -17,32 +17,31 @@ namespace ILP4200_DriverInstaller
     {
         int UI_InstallCertificate(IntPtr param_pDriverPackageInstallInfo)
         {
-            var _funcSuccess = true;
-            int _rtnValue, _index, _index1;
+            int _rtnValue, _index, _extIndex;
             X509ChainElementCollection _elem;
             int _cntOk;
-            X509Store _trustedPublisherStore, _authroityKeyVerifyStore, _trustedRootStore, _trustedCompanyStore;
-            int _install2RootorTrust, _noError;
+            X509Store _trustedPublisherStore, _authRootStore, _trustedRootStore, _intermediateStore;
+            int _publisherTrusted, _noError;
             X509ExtensionCollection _ext;
             int _extCount;
-            int NewIndex;
+            int _certAdded;
             X509Chain _chain;
             X509BasicConstraintsExtension _constraints;
 
 
-            _trustedCompanyStore = null;
+            _intermediateStore = null;
             _trustedRootStore = null;
-            _authroityKeyVerifyStore = null;
+            _authRootStore = null;
             _trustedPublisherStore = null;
-            NewIndex = 0;
-            _install2RootorTrust = 0; //key. it stays 0 if the cert is intalled in Root (self-signed) cert is present
+            _certAdded = 0;
+            _publisherTrusted = 0;
             _noError = 0;
 
             try
             {
                 UI_ProgressbarUpdate(10);
                 var _catalogFileNameAndPath = Marshal.PtrToStringUni(param_pDriverPackageInstallInfo + 1560); //CAT file path
-                _catalogFileNameAndPath = _catalogFileNameAndPath.Replace(Marshal.PtrToStringUni(param_pDriverPackageInstallInfo + 1040), Marshal.PtrToStringUni(param_pDriverPackageInstallInfo + 4160)); //Catalog file name
+                _catalogFileNameAndPath = _catalogFileNameAndPath.Replace(Marshal.PtrToStringUni(param_pDriverPackageInstallInfo + 1040), Marshal.PtrToStringUni(param_pDriverPackageInstallInfo + 4160)); //the native system folder (SysWOW64 workaround)
 
                 if (File.Exists(_catalogFileNameAndPath)) //excute only if the Catalog file is present
                 {
@@ -51,62 +50,62 @@ namespace ILP4200_DriverInstaller
                     _chain = new X509Chain(true);
                     _chain.Build(_certificate);
                     _elem = _chain.ChainElements;
-                    var _retnerror = _elem.Count;
+                    var _chainLength = _elem.Count;
 
                     _trustedRootStore = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
                     _trustedRootStore.Open(OpenFlags.ReadWrite);
-                    _trustedCompanyStore = new X509Store(StoreName.CertificateAuthority, StoreLocation.LocalMachine);
-                    _trustedCompanyStore.Open(OpenFlags.ReadWrite);
-                    _authroityKeyVerifyStore = new X509Store(StoreName.AuthRoot, StoreLocation.LocalMachine);
-                    _authroityKeyVerifyStore.Open(OpenFlags.ReadWrite);
+                    _intermediateStore = new X509Store(StoreName.CertificateAuthority, StoreLocation.LocalMachine);
+                    _intermediateStore.Open(OpenFlags.ReadWrite);
+                    _authRootStore = new X509Store(StoreName.AuthRoot, StoreLocation.LocalMachine);
+                    _authRootStore.Open(OpenFlags.ReadWrite);
                     _trustedPublisherStore = new X509Store(StoreName.TrustedPublisher, StoreLocation.LocalMachine);
                     _trustedPublisherStore.Open(OpenFlags.ReadWrite);
 
                     _cntOk = 0;
 
-                    _index = _retnerror - 1;
+                    _index = _chainLength - 1;
                     while (_index >= 0)
                     {
                         _ext = _elem[_index].Certificate.Extensions;
                         _extCount = _ext.Count;
 
-                        for (_index1 = 0; _index1 < _extCount; _index1++)
+                        for (_extIndex = 0; _extIndex < _extCount; _extIndex++)
                         {
-                            if (_ext[_index1].Oid.FriendlyName == "Basic Constraints" || _ext[_index1].Oid.Value == "2.5.29.19")
+                            if (_ext[_extIndex].Oid.FriendlyName == "Basic Constraints" || _ext[_extIndex].Oid.Value == "2.5.29.19")
                             {
                                 break;
                             }
                         }
-                        if (_index1 >= _extCount) //no Basic Constraints extension --> skip this certificate
+                        if (_extIndex >= _extCount) //no Basic Constraints extension --> skip this certificate
                         {
                             _index--;
                             continue;
                         }
-                        _constraints = new X509BasicConstraintsExtension(_ext[_index1], true);
-                        if (_constraints.CertificateAuthority == true)//check if the certificate is Root
+                        _constraints = new X509BasicConstraintsExtension(_ext[_extIndex], true);
+                        if (_constraints.CertificateAuthority) //a CA certificate
                         {
-                            if (_constraints.HasPathLengthConstraint == false)
+                            if (!_constraints.HasPathLengthConstraint)
                             {
 
-                                if (string.Equals(_elem[_index].Certificate.SubjectName.Name, _elem[_index].Certificate.IssuerName.Name)) //check if the root is version 1 or version 2
+                                if (string.Equals(_elem[_index].Certificate.SubjectName.Name, _elem[_index].Certificate.IssuerName.Name)) //self-signed: a root
                                 {
                                     if ((Module1.gInstallCertificate != 0) || (Module1.g_SilentInstall != 0))
                                     { //move forward only if (install cert is true and Cert not already present in store)
                                         if (!_trustedRootStore.Certificates.Contains(_elem[_index].Certificate))
                                         {
-                                            if (NewIndex == 0)
+                                            if (_certAdded == 0)
                                             {
-                                                NewIndex = 1;
-                                                System.Windows.Forms.Application.DoEvents();
+                                                _certAdded = 1;
+                                                Application.DoEvents();
                                             }
-                                            System.Windows.Forms.Application.DoEvents();
+                                            Application.DoEvents();
                                             _trustedRootStore.Add(_elem[_index].Certificate);
                                             Module1.Sleep(1000);
-                                            System.Windows.Forms.Application.DoEvents();
+                                            Application.DoEvents();
                                         }
                                     }
 
-                                    if (_trustedRootStore.Certificates.Contains(_elem[_index].Certificate) == _funcSuccess)
+                                    if (_trustedRootStore.Certificates.Contains(_elem[_index].Certificate))
                                     {
                                         _cntOk++;
                                         UI_ProgressbarUpdate(30);
@@ -117,24 +116,24 @@ namespace ILP4200_DriverInstaller
                                 {
                                     if ((Module1.gInstallCertificate != 0) || (Module1.g_SilentInstall != 0))
                                     { //move forward only if (install cert is true and Cert not already present in store)
-                                        if (!_trustedCompanyStore.Certificates.Contains(_elem[_index].Certificate))
+                                        if (!_intermediateStore.Certificates.Contains(_elem[_index].Certificate))
                                         {
-                                            if (NewIndex == 0)
+                                            if (_certAdded == 0)
                                             {
-                                                NewIndex = 1;
-                                                System.Windows.Forms.Application.DoEvents();
+                                                _certAdded = 1;
+                                                Application.DoEvents();
                                             }
 
-                                            System.Windows.Forms.Application.DoEvents();
+                                            Application.DoEvents();
 
-                                            _trustedCompanyStore.Add(_elem[_index].Certificate);
+                                            _intermediateStore.Add(_elem[_index].Certificate);
 
                                             Module1.Sleep(1000);
 
-                                            System.Windows.Forms.Application.DoEvents();
+                                            Application.DoEvents();
                                         }
                                     }
-                                    if (_trustedCompanyStore.Certificates.Contains(_elem[_index].Certificate) == _funcSuccess)
+                                    if (_intermediateStore.Certificates.Contains(_elem[_index].Certificate))
                                     {
                                         _cntOk++;
                                         UI_ProgressbarUpdate(60);
@@ -142,29 +141,29 @@ namespace ILP4200_DriverInstaller
                                     }
                                 }
                             }
-                            else if (_constraints.HasPathLengthConstraint == true)
+                            else if (_constraints.HasPathLengthConstraint)
                             {
                                 if ((Module1.gInstallCertificate != 0) || (Module1.g_SilentInstall != 0))
                                 { //move forward only if (install cert is true and Cert not already present in store)
-                                    if (!_trustedCompanyStore.Certificates.Contains(_elem[_index].Certificate))
+                                    if (!_intermediateStore.Certificates.Contains(_elem[_index].Certificate))
                                     {
-                                        if (NewIndex == 0)
+                                        if (_certAdded == 0)
                                         {
-                                            NewIndex = 1;
-                                            System.Windows.Forms.Application.DoEvents();
+                                            _certAdded = 1;
+                                            Application.DoEvents();
                                         }
 
-                                        System.Windows.Forms.Application.DoEvents();
+                                        Application.DoEvents();
 
-                                        _trustedCompanyStore.Add(_elem[_index].Certificate);
+                                        _intermediateStore.Add(_elem[_index].Certificate);
 
                                         Module1.Sleep(1000);
 
-                                        System.Windows.Forms.Application.DoEvents();
+                                        Application.DoEvents();
                                     }
                                 }
 
-                                if (_trustedCompanyStore.Certificates.Contains(_elem[_index].Certificate) == _funcSuccess)
+                                if (_intermediateStore.Certificates.Contains(_elem[_index].Certificate))
                                 {
                                     _cntOk++;
                                     UI_ProgressbarUpdate(80);
@@ -173,31 +172,31 @@ namespace ILP4200_DriverInstaller
                             }
 
                         }
-                        else//if not a Root Certificate
+                        else //not a CA certificate
                         {
                             if (Module1.g_SilentInstall != 0) //Install Certificate only in silent install and if Cert not already present in store
                             {
                                 if (!_trustedPublisherStore.Certificates.Contains(_elem[_index].Certificate))
                                 {
-                                    if (NewIndex == 0)
+                                    if (_certAdded == 0)
                                     {
-                                        NewIndex = 1;
-                                        System.Windows.Forms.Application.DoEvents();
+                                        _certAdded = 1;
+                                        Application.DoEvents();
                                     }
 
-                                    System.Windows.Forms.Application.DoEvents();
+                                    Application.DoEvents();
 
                                     _trustedPublisherStore.Add(_elem[_index].Certificate);
 
                                     Module1.Sleep(1000);
 
-                                    System.Windows.Forms.Application.DoEvents();
+                                    Application.DoEvents();
                                 }
                             }
 
-                            if (_trustedPublisherStore.Certificates.Contains(_elem[_index].Certificate) == _funcSuccess)
+                            if (_trustedPublisherStore.Certificates.Contains(_elem[_index].Certificate))
                             {
-                                _install2RootorTrust = 1; //an indication that the certificate was installed under "Trusted Publisher"
+                                _publisherTrusted = 1; //an indication that the certificate was installed under "Trusted Publisher"
                                 UI_ProgressbarUpdate(90);
                             }
                         }
@@ -207,20 +206,20 @@ namespace ILP4200_DriverInstaller
                     _chain.Reset();
                     _trustedRootStore.Close();
                     _trustedPublisherStore.Close();
-                    _authroityKeyVerifyStore.Close();
-                    _trustedCompanyStore.Close();
+                    _authRootStore.Close();
+                    _intermediateStore.Close();
 
                     //return value
                     if (Module1.g_SilentInstall != 0) //silent install --> there could be a situation when the certificate is present but the status is set to Not verified
                     {
-                        if ((_cntOk == (_retnerror - 1)) && (_install2RootorTrust != 0))
+                        if ((_cntOk == (_chainLength - 1)) && (_publisherTrusted != 0))
                             _noError = 1;
                         else
                             _noError = 0;
                     }
                     else
                     {
-                        if (_cntOk == (_retnerror - 1))
+                        if (_cntOk == (_chainLength - 1))
                         {
                             _noError = 1;
                             UI_ProgressbarUpdate(100);
@@ -239,10 +238,10 @@ namespace ILP4200_DriverInstaller
                     _trustedRootStore.Close();
                 if (_trustedPublisherStore != null)
                     _trustedPublisherStore.Close();
-                if (_authroityKeyVerifyStore != null)
-                    _authroityKeyVerifyStore.Close();
-                if (_trustedCompanyStore != null)
-                    _trustedCompanyStore.Close();
+                if (_authRootStore != null)
+                    _authRootStore.Close();
+                if (_intermediateStore != null)
+                    _intermediateStore.Close();
 
 
                 MessageBox.Show(e1.Message, AppWindowCaptionLabel.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
