@@ -266,8 +266,6 @@ namespace ILP4200_DriverInstaller
 
                 TreeNode[] _treeNodeArray;
 
-                var _rootNodeCount = InstallationTreeView.Nodes.Count;
-
                 _treeNodeArray = InstallationTreeView.Nodes.Find("Unpack", true);
                 if (_treeNodeArray.Length > 0)
                 {
@@ -356,25 +354,24 @@ namespace ILP4200_DriverInstaller
         }
 
         /*
-         * Description: check partname for existence
+         * Description: check port name for existence
          *              1.Invalid - prompt user
-         *              2.Exists - display same partname in the list
+         *              2.Exists - display the existing port names
          * Parameter: null
          * Return: Message box
          */
         void UI_PortCheckButton_Handler()
         {
-            string _message, _partName, _ipAddress;
-            _partName = PortNameTextBox.Text.Trim();
-            _ipAddress = IPAddrTextBox.Text.Trim();
+            string _message, _portName;
+            _portName = PortNameTextBox.Text.Trim();
 
-            if (string.IsNullOrEmpty(_partName))
+            if (string.IsNullOrEmpty(_portName))
             {                
                 MessageBox.Show(UI_ResourceManager[UI_SelectedLanguage].GetString("StrRes_Select_PortcheckInvalid"), AppWindowCaptionLabel.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             else
             {
-                if (UI_TCPPortNameExists(PortNameTextBox.Text.Trim()) != 0)
+                if (UI_TCPPortNameExists(_portName) != 0)
                 {
                     _message = UI_ResourceManager[UI_SelectedLanguage].GetString("StrRes_Select_PortcheckExists") + "\n\n";
                     var _cnt = 0;                    
@@ -562,7 +559,7 @@ namespace ILP4200_DriverInstaller
          * Parameter: null
          * Return: null
          */
-        void UI_Wecome_SupportLinkLabel_Handler()
+        void UI_Welcome_SupportLinkLabel_Handler()
         {
             Process.Start(Welcome_SupportLinkLabel.Text); 
         }
@@ -576,19 +573,19 @@ namespace ILP4200_DriverInstaller
         {
             Console.Beep(800, 200);
             /****************** Header message ******************/
-            String _windowVersionString = UI_ResourceManager[UI_SelectedLanguage].GetString("StrRes_InstallerVersion");
+            String _installerVersion = UI_ResourceManager[UI_SelectedLanguage].GetString("StrRes_InstallerVersion");
 
             if (Environment.Is64BitProcess)
             {
-                _windowVersionString = _windowVersionString.Replace("[xx", "[64");
+                _installerVersion = _installerVersion.Replace("[xx", "[64");
 
             }
             else
             {
-                _windowVersionString = _windowVersionString.Replace("[xx", "[32");
+                _installerVersion = _installerVersion.Replace("[xx", "[32");
                
             }
-            Console.WriteLine("* " + UI_ResourceManager[UI_SelectedLanguage].GetString("StrRes_Silent_InstallerVer") + _windowVersionString + " *");
+            Console.WriteLine("* " + UI_ResourceManager[UI_SelectedLanguage].GetString("StrRes_Silent_InstallerVer") + _installerVersion + " *");
             /****************** Help Options List ******************/
             Console.WriteLine(UI_ResourceManager[UI_SelectedLanguage].GetString("StrRes_SilentDriver_Help_Usage"));
             /****************** Printer Device Type ******************/
@@ -686,7 +683,7 @@ namespace ILP4200_DriverInstaller
         private void Welcome_SupportLinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             //link label click event
-            UI_Wecome_SupportLinkLabel_Handler();
+            UI_Welcome_SupportLinkLabel_Handler();
             
         }
 
