@@ -29,7 +29,6 @@ namespace ILP4200_DriverInstaller
         {
             int MouseMovedX = e.X - MouseStartLocation.X;
             int MouseMovedY = e.Y - MouseStartLocation.Y;
-            Screen Monitor = Screen.PrimaryScreen;
 
             if (FormMoveActivated == true)
             {
@@ -79,14 +78,12 @@ namespace ILP4200_DriverInstaller
         private void UI_InstallationTreeNodeCheckState(string param_NodeName,
                                                        bool param_CheckState)
         {
-            bool checkmark = true;
             string nodetext;
 
             try
             {
                 InstallationTreeView.BeginUpdate();
                 InstallationTreeView.ExpandAll();
-                int nodecount = InstallationTreeView.Nodes.Count;
                 TreeNode[] foundnodes = InstallationTreeView.Nodes.Find(param_NodeName,
                                                                         true);
 
@@ -94,7 +91,7 @@ namespace ILP4200_DriverInstaller
                 {
                     nodetext = foundnodes[0].Text;
 
-                    if (param_CheckState == checkmark)
+                    if (param_CheckState)
                     {
                         if (nodetext.IndexOf(gHourGlassUnicodeChar) != -1)
                         {
@@ -160,7 +157,6 @@ namespace ILP4200_DriverInstaller
             {
                 InstallationTreeView.BeginUpdate();
                 InstallationTreeView.ExpandAll();
-                int nodecount = InstallationTreeView.Nodes.Count;
                 TreeNode[] foundnodes = InstallationTreeView.Nodes.Find(param_NodeName,
                                                                         true);
 
@@ -273,10 +269,9 @@ namespace ILP4200_DriverInstaller
 
         private void UI_Select_NextButton_Handler()
         {
-            bool checked_flag = true;
             int ret;
 
-            if (Select_AddPrinterCheckBox.Checked == checked_flag)
+            if (Select_AddPrinterCheckBox.Checked)
             {
                 if (!Select_PnPRadioButton.Checked &&
                     !Select_NWRadioButton.Checked)
@@ -290,7 +285,7 @@ namespace ILP4200_DriverInstaller
                 }
                 else
                 {
-                    if (Select_NWRadioButton.Checked == checked_flag)
+                    if (Select_NWRadioButton.Checked)
                     {
                         string IP_Addr = IPAddrTextBox.Text.Trim(),
                                PortName = PortNameTextBox.Text.Trim();
@@ -298,7 +293,7 @@ namespace ILP4200_DriverInstaller
                         if ((UI_IsValidIPAddress(IP_Addr) != 0) &&
                             (!string.IsNullOrEmpty(PortName)))
                         {
-                            if (UI_TCPPortNameExists(PortNameTextBox.Text.Trim()) == 0)
+                            if (UI_TCPPortNameExists(PortName) == 0)
                             {
                                 // Continue
                             }
@@ -325,7 +320,7 @@ namespace ILP4200_DriverInstaller
                 }
             }
 
-            if (Select_DriverUpdateCheckBox.Checked == checked_flag)
+            if (Select_DriverUpdateCheckBox.Checked)
             {
                 MenuTabControl.SelectedTab = InstallTabPage;
                 Application.DoEvents();
@@ -338,7 +333,7 @@ namespace ILP4200_DriverInstaller
                     Application.DoEvents();
                 }
             }
-            else if (Select_AddPrinterCheckBox.Checked == checked_flag)
+            else if (Select_AddPrinterCheckBox.Checked)
             {
                 MenuTabControl.SelectedTab = InstallTabPage;
                 Application.DoEvents();
@@ -416,9 +411,8 @@ namespace ILP4200_DriverInstaller
 
         private void UI_Select_NWRadioButton_Handler()
         {
-            bool checked_flag = true;
 
-            if (Select_NWRadioButton.Checked == checked_flag)
+            if (Select_NWRadioButton.Checked)
             {
                 TCPConfigPanel.Visible = true;
             }
@@ -584,14 +578,13 @@ namespace ILP4200_DriverInstaller
             {
                 *(param_WcharArray + index) = param_ManagedStr[index];
             }
-            *(param_WcharArray + index) = (Char)(0x0000);
+            *(param_WcharArray + index) = '\0';
         }
 
         private unsafe string UI_GetCertificateInfo(void* param_pDriverPackageInstallInfo)
         {
             string CertMessage, CertPublisherName, CertInstallStatus;
             int Count, ExtnCounter;
-            bool CertDetails = true;
 
             int certStatus_Success, certStatus_Failed;
             if (Module1.g_SilentInstall != 0)
@@ -620,7 +613,7 @@ namespace ILP4200_DriverInstaller
 
             try
             {
-                CatFilePath = new string((char*)((char*)param_pDriverPackageInstallInfo + 780));
+                CatFilePath = new string((char*)param_pDriverPackageInstallInfo + 780);
                 if (string.IsNullOrEmpty(CatFilePath))
                 {
                     CertMessage = " " + (UI_ResourceManager[UI_SelectedLanguage].GetString(
@@ -629,17 +622,16 @@ namespace ILP4200_DriverInstaller
                 }
 
                 /* Workaround: For SysWow64 compatibility */
-                CatFilePath = CatFilePath.Replace(new string((char*)((char*)param_pDriverPackageInstallInfo + 520)),
-                                                  new string((char*)((char*)param_pDriverPackageInstallInfo + 2080)));
+                CatFilePath = CatFilePath.Replace(new string((char*)param_pDriverPackageInstallInfo + 520),
+                                                  new string((char*)param_pDriverPackageInstallInfo + 2080));
                 /* Workaround: End */
                 if (File.Exists(CatFilePath))
                 {
                     cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(CatFilePath));
                     chain = new X509Chain(true);
-                    bool result = chain.Build(cert);
+                    chain.Build(cert);
 
                     certificates = chain.ChainElements;
-                    int Count_MinusOne = certificates.Count - 1;
 
                     /* Cert Store*/
                     TrustedRootCACertStoreObj = new X509Store(StoreName.Root,
@@ -660,7 +652,7 @@ namespace ILP4200_DriverInstaller
                     TrustedPublisherCertStoreObj.Open(OpenFlags.ReadWrite);
 
                     /* Cert Store*/
-                    for (Count = Count_MinusOne; Count >= 0; Count--)
+                    for (Count = certificates.Count - 1; Count >= 0; Count--)
                     {
                         CertPublisherName = CertInstallStatus = "";
 
@@ -682,7 +674,7 @@ namespace ILP4200_DriverInstaller
 
                         ext = new X509BasicConstraintsExtension(extensions[ExtnCounter], true);
 
-                        if (ext.CertificateAuthority == CertDetails)
+                        if (ext.CertificateAuthority)
                         {
                             if (!ext.HasPathLengthConstraint)
                             {
@@ -692,8 +684,8 @@ namespace ILP4200_DriverInstaller
                                     CertPublisherName = certificates[Count].Certificate.GetNameInfo(
                                                             X509NameType.SimpleName, false);
 
-                                    if ((TrustedRootCACertStoreObj.Certificates.Contains(
-                                        certificates[Count].Certificate)) == CertDetails)
+                                    if (TrustedRootCACertStoreObj.Certificates.Contains(
+                                        certificates[Count].Certificate))
                                     {
                                         CertInstallStatus = Char.ConvertFromUtf32(certStatus_Success);
                                     }
@@ -711,8 +703,8 @@ namespace ILP4200_DriverInstaller
                                     CertPublisherName = certificates[Count].Certificate.GetNameInfo(
                                                             X509NameType.SimpleName, false);
 
-                                    if ((TrustedAuthRootCertStoreObj.Certificates.Contains(
-                                        certificates[Count].Certificate)) == CertDetails)
+                                    if (TrustedAuthRootCertStoreObj.Certificates.Contains(
+                                        certificates[Count].Certificate))
                                     {
                                         CertInstallStatus = Char.ConvertFromUtf32(certStatus_Success);
                                     }
@@ -731,8 +723,8 @@ namespace ILP4200_DriverInstaller
                                 CertPublisherName = certificates[Count].Certificate.GetNameInfo(
                                                         X509NameType.SimpleName, false);
 
-                                if ((IntermediateRootCACertStoreObj.Certificates.Contains(
-                                    certificates[Count].Certificate)) == CertDetails)
+                                if (IntermediateRootCACertStoreObj.Certificates.Contains(
+                                    certificates[Count].Certificate))
                                 {
                                     CertInstallStatus = Char.ConvertFromUtf32(certStatus_Success);
                                 }
@@ -751,8 +743,8 @@ namespace ILP4200_DriverInstaller
                             CertPublisherName = certificates[Count].Certificate.GetNameInfo(
                                                     X509NameType.SimpleName, false);
 
-                            if ((TrustedPublisherCertStoreObj.Certificates.Contains(
-                                certificates[Count].Certificate)) == CertDetails)
+                            if (TrustedPublisherCertStoreObj.Certificates.Contains(
+                                certificates[Count].Certificate))
                             {
                                 CertInstallStatus = Char.ConvertFromUtf32(certStatus_Success);
                             }
