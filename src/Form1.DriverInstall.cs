@@ -32,7 +32,7 @@ namespace ILP4200_DriverInstaller
             public fixed char NativeSystemFolder[260];
         }
 
-        private const int PKG_INF_PATH = 0, PKG_UNPACK_FOLDER = 1, PKG_DRIVER_NAME = 4,
+        private const int PKG_UNPACK_FOLDER = 1, PKG_DRIVER_NAME = 4,
                           PKG_DRIVER_VERSION = 5, PKG_DRIVER_DATE = 6, PKG_HARDWARE_ID = 7;
 
         private delegate bool UI_EnumFunction(IntPtr param_Buffer, uint param_BufferSize,
